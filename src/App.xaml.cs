@@ -194,10 +194,10 @@ namespace ReSI
         private void UnhandledException(Exception exception) {
             SplashScreen?.Close(TimeSpan.FromMilliseconds(500));
 
-            Logging.Error(Resources.UnhandledException, exception, false);
+            Logging.Error(ReSI_Resources.Properties.Resources.UnhandledException, exception, false);
             var dialog = new TaskDialogOptions {
-                Title = Resources.UnhandledException,
-                MainInstruction = Resources.ErrorOccured,
+                Title = ReSI_Resources.Properties.Resources.UnhandledException,
+                MainInstruction = ReSI_Resources.Properties.Resources.ErrorOccured,
             };
             if (exception != null) {
                 dialog.Content = exception.Message;
@@ -206,7 +206,7 @@ namespace ReSI
 
             dialog.AllowDialogCancellation = true;
             dialog.ExpandToFooter = true;
-            dialog.CustomButtons = new[] {Resources._OK};
+            dialog.CustomButtons = new[] {ReSI_Resources.Properties.Resources._OK};
             dialog.MainIcon = VistaTaskDialogIcon.Error;
             TaskDialog.Show(dialog);
         }
@@ -345,14 +345,14 @@ namespace ReSI
                     File.Delete(installerUserConfig);
                 }
 
-                Logging.Error(Resources.InvalidUserConfig, false);
+                Logging.Error(ReSI_Resources.Properties.Resources.InvalidUserConfig, false);
                 TaskDialog.Show(new TaskDialogOptions {
-                    Title = Resources.InvalidUserConfig,
-                    MainInstruction = Resources.ErrorOccured,
-                    Content = Resources.RestoringDefaultUserConfig,
+                    Title = ReSI_Resources.Properties.Resources.InvalidUserConfig,
+                    MainInstruction = ReSI_Resources.Properties.Resources.ErrorOccured,
+                    Content = ReSI_Resources.Properties.Resources.RestoringDefaultUserConfig,
                     AllowDialogCancellation = true,
                     ExpandToFooter = true,
-                    CustomButtons = new[] {Resources._OK},
+                    CustomButtons = new[] {ReSI_Resources.Properties.Resources._OK},
                     MainIcon = VistaTaskDialogIcon.Error
                 });
                 // Startup ends here and the main window is not shown; the defaults take effect on
@@ -497,7 +497,7 @@ namespace ReSI
             Content = Usage,
             AllowDialogCancellation = true,
             ExpandToFooter = true,
-            CustomButtons = new[] {Resources._OK},
+            CustomButtons = new[] {ReSI_Resources.Properties.Resources._OK},
             MainIcon = VistaTaskDialogIcon.Information
         });
 

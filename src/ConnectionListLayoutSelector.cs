@@ -13,7 +13,7 @@ namespace ReSI {
         // --------------------------------------------------------------------------
         public DataTemplate ListTemplate { get; set; }
         /// <summary>
-        /// Shared by SmallIcons and LargeIcons.
+        /// Shared by IconList and IconListDetails.
         /// </summary>
         public DataTemplate IconListTemplate { get; set; }
 
@@ -32,8 +32,8 @@ namespace ReSI {
                 switch (lay) {
                     case LayoutStyle.List:
                         return ListTemplate;
-                    case LayoutStyle.SmallIcons:
-                    case LayoutStyle.LargeIcons:
+                    case LayoutStyle.IconList:
+                    case LayoutStyle.IconListDetails:
                         return IconListTemplate;
                     default: break;
                 }

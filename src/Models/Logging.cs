@@ -257,7 +257,7 @@ namespace ReSI.Models
             }
         }
 
-        public static void Error(object obj, bool raiseevent = true)
+        public static void Error(object obj, bool showMessageBox = true)
         {
             if (_rootLogger == null)
             {
@@ -272,11 +272,11 @@ namespace ReSI.Models
             // ToString. A null obj throws on ToString.
             if (obj is Exception)
             {
-                RaiseEntryAdded(new LoggingEventArgs((Exception)obj) {ShowGui = raiseevent});
+                RaiseEntryAdded(new LoggingEventArgs((Exception)obj) {ShowGui = showMessageBox});
             }
             else
             {
-                RaiseEntryAdded(new LoggingEventArgs(LoggingSeverity.Error, obj.ToString()) { ShowGui = raiseevent });
+                RaiseEntryAdded(new LoggingEventArgs(LoggingSeverity.Error, obj.ToString()) { ShowGui = showMessageBox });
             }
             if (_log != null)
             {

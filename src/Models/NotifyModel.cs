@@ -17,11 +17,16 @@ namespace ReSI.Models
         public event PropertyChangedEventHandler PropertyChanged;
         public event ObjectChangedEventHandler ObjectChanged;
 
+        /// <summary>
+        /// A property of a root or view object (root) is not part of the saved config and raises
+        /// no ObjectChanged.
+        /// </summary>
         public bool Set<T>(
             ref T field,
             T value,
             bool log = true,
-            [CallerMemberName] string propertyName = "")
+            [CallerMemberName] string propertyName = "",
+            bool root = false)
         {
             // Equal values raise nothing and return false.
             if (EqualityComparer<T>.Default.Equals(
@@ -35,7 +40,7 @@ namespace ReSI.Models
             field = value;
 
             // Do not raise ObjectChanged if attribute is XmlIgnore
-            var raiseObjectChanged = GetType().
+            var raiseObjectChanged = !root && GetType().
                 GetProperty(propertyName).
                 GetCustomAttributes(false).
                 All(a => !(a is XmlIgnoreAttribute));

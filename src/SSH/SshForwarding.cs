@@ -549,7 +549,7 @@ namespace ReSI.SSH
             else
             {
                 Logging.Debug("Creating ForwardedPortLocal: {0}:{1} -> {2}:{3}", new object[] { LocalBound, LocalPort, RemoteBound, RemotePort });
-                ForwardedPort = new ForwardedPortLocal(LocalBound, LocalPort, RemoteBound, RemotePort);
+                ForwardedPort = new ForwardedPortLocalAccepting(LocalBound, LocalPort, RemoteBound, RemotePort);
             }
 
             // The port must be added to the client before Start, because SSH.NET requires a

@@ -150,7 +150,7 @@ namespace ReSI.SSH
                             // From API V1 on, the ACCESS value decides recording: "vnc" gives
                             // true, and anything else gives null, meaning not applicable. Older
                             // APIs send RECORDING directly.
-                            if (sshConnection.ApiVersion >= SshConnection.API.V1)
+                            if (sshConnection.ApiVersion >= ApiVersion.Version11)
                             {
                                 if (accessNode != null)
                                 {

@@ -2,7 +2,9 @@ using ReSI.Models;
 using ReSI.UserControls.Settings;
 using ReSI_Resources.Properties;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -19,6 +21,22 @@ namespace ReSI.ViewModels
         public MainWindowViewModel MainWindowViewModel { get; set; }
 
         public ObservableCollection<AppSetting> ReSISettings { get; set; }
+
+        private string _filter;
+        /// <summary>
+        /// The search over the page names; empty lists every page.
+        /// </summary>
+        public string Filter
+        {
+            get => _filter;
+            set
+            {
+                Set(ref _filter, value, root: true);
+                RaisePropertyChanged(nameof(FilteredSettings), false);
+            }
+        }
+
+        public IEnumerable<AppSetting> FilteredSettings => ReSISettings.Where(s => string.IsNullOrEmpty(Filter) || s.Name.IndexOf(Filter, StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
 
         public AppSetting SelectedSetting
         {

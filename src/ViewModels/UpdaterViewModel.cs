@@ -188,17 +188,17 @@ namespace ReSI.ViewModels
         }
 
         /// <summary>
-        /// The server URL can be overridden in HKLM. If the key is missing, the default server is
-        /// used.
+        /// The server URL can be overridden in HKLM. If the key is missing, the server of the
+        /// UpdateServerUrl setting is used.
         /// </summary>
         private string GenuaSupportServer()
         {
             var baseKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\genua\ReSI\");
             if (baseKey == null)
             {
-                return "https://support.example";
+                return Properties.Settings.Default.UpdateServerUrl;
             }
-            return baseKey.GetValue("update_server_url", "https://support.example") as string;
+            return baseKey.GetValue("update_server_url", Properties.Settings.Default.UpdateServerUrl) as string;
         }
     }
 }

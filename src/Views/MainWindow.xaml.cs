@@ -45,11 +45,11 @@ namespace ReSI.Views
         /// This is the master password of the loaded config, set before each load attempt. It is
         /// replaced only after a successful password change.
         /// </summary>
-        public static SecureString ConfigPassword { get; private set; }
+        public static SecureString ConfigPassword { get => ConfigCrypto.ConfigPassword; private set => ConfigCrypto.ConfigPassword = value; }
         /// <summary>
         /// This is the version of the loaded config, updated when LoadConfig upgrades it.
         /// </summary>
-        public static Version ConfigVersion { get; private set; }
+        public static Version ConfigVersion { get => ConfigCrypto.ConfigVersion; private set => ConfigCrypto.ConfigVersion = value; }
 
         private bool _errorIsVisible;
         /// <summary>

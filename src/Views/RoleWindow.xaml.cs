@@ -71,7 +71,7 @@ namespace ReSI.Views
                         case nameof(PrivateKeyTextBox):
                             if (!string.IsNullOrEmpty(textBox.Text) && !PrivateKeyFile.PrivateKeyIsValid(textBox.Text))
                             {
-                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, Resources.InvalidPrivateKey, null);
+                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, ReSI_Resources.Properties.Resources.InvalidPrivateKey, null);
                                 Validation.MarkInvalid(bindingExpression, error);
                                 mandatorybound = true;
                                 // Skipping ClearInvalid keeps the error marker on the box until
@@ -82,7 +82,7 @@ namespace ReSI.Views
                         case nameof(OidcEndPointTextBox):
                             if (!string.IsNullOrEmpty(textBox.Text) && !Uri.TryCreate(textBox.Text, UriKind.Absolute, out _))
                             {
-                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, Resources.InvalidUri, null);
+                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, ReSI_Resources.Properties.Resources.InvalidUri, null);
                                 Validation.MarkInvalid(bindingExpression, error);
                                 mandatorybound = true;
                                 continue;
@@ -93,7 +93,7 @@ namespace ReSI.Views
                         case nameof(OidcClientIdTextBox):
                             if (string.IsNullOrEmpty(textBox.Text) && !string.IsNullOrEmpty(OidcEndPointTextBox.Text))
                             {
-                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, Resources.Mandatory, null);
+                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, ReSI_Resources.Properties.Resources.Mandatory, null);
                                 Validation.MarkInvalid(bindingExpression, error);
                                 mandatorybound = true;
                                 continue;
@@ -104,7 +104,7 @@ namespace ReSI.Views
                         default:
                             if (string.IsNullOrEmpty(textBox.Text))
                             {
-                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, Resources.Mandatory, null);
+                                var error = new ValidationError(new ExceptionValidationRule(), bindingExpression, ReSI_Resources.Properties.Resources.Mandatory, null);
                                 Validation.MarkInvalid(bindingExpression, error);
                                 mandatorybound = true;
                                 continue;

@@ -70,7 +70,7 @@ namespace ReSI.Views
                 remoteDesktop.ConnectionLost += remoteDesktop_ConnectionLost;
                 remoteDesktop.ConnectComplete += (o, args) =>
                 {
-                    Logging.Info(Resources.VNCConnected, viewmodel.UsedSshForwarding.LocalBound,
+                    Logging.Info(ReSI_Resources.Properties.Resources.VNCConnected, viewmodel.UsedSshForwarding.LocalBound,
                                  viewmodel.UsedSshForwarding.LocalPort);
 
                     viewmodel.IsConnecting = false;
@@ -105,7 +105,7 @@ namespace ReSI.Views
         private void remoteDesktop_ConnectionLost(object sender, EventArgs e)
         {
             // The window cannot be used without the VNC link, so it closes itself.
-            Logging.Error(Resources.VNCLostConnection, true);
+            Logging.Error(ReSI_Resources.Properties.Resources.VNCLostConnection, true);
             Close();
         }
 

@@ -1,0 +1,10 @@
+namespace ReSI.UserControls.Settings
+{
+    public partial class AboutApp
+    {
+        public AboutApp()
+        {
+            InitializeComponent();
+        }
+    }
+}

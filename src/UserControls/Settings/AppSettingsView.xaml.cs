@@ -1,0 +1,10 @@
+namespace ReSI.UserControls.Settings
+{
+    public partial class AppSettingsView
+    {
+        public AppSettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

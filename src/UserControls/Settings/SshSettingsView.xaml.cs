@@ -1,0 +1,10 @@
+namespace ReSI.UserControls.Settings
+{
+    public partial class SshSettingsView
+    {
+        public SshSettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}
