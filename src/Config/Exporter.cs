@@ -164,7 +164,7 @@ internal class Exporter : IDisposable
 				// Name and description go into CDATA so free text need not be escaped as markup.
 				xmlElement7.AppendChild(doc.CreateCDataSection(sshForwarding.FuserName));
 				xmlElement4.AppendChild(xmlElement7);
-				XmlElement xmlElement8 = doc.CreateElement("desc");
+				XmlElement xmlElement8 = doc.CreateElement("fuserdesc");
 				xmlElement8.AppendChild(doc.CreateCDataSection(sshForwarding.FuserDescription));
 				xmlElement4.AppendChild(xmlElement8);
 				string hostKey = GetHostKey(sshConnection.Address, sshConnection.Port);

@@ -453,18 +453,14 @@ namespace ReSI.Config
                         // Forwardings with the same ordered host list share one SSH connection, so
                         // several forwardings over one path open one session.
                         sshcon = rcon.SshConnections.FirstOrDefault(s => s.SerializableSshConnectionHosts.SequenceEqual(connectionHosts));
-                        if (sshcon != null)
+                        if (sshcon == null)
                         {
-                            sshcon.Forwardings.Add(sshfw);
-                            // The forwarding is appended directly, without dynamic-port expansion.
-                            continue;
-                        }
+                            sshcon = new SshConnection { NoShellParsing = xnoshellparsing != null && bool.Parse(xnoshellparsing.Value) };
 
-                        sshcon = new SshConnection { NoShellParsing = xnoshellparsing != null && bool.Parse(xnoshellparsing.Value) };
-
-                        foreach (var connectionHost in connectionHosts)
-                        {
-                            sshcon.SshConnectionHosts.Add(connectionHost);
+                            foreach (var connectionHost in connectionHosts)
+                            {
+                                sshcon.SshConnectionHosts.Add(connectionHost);
+                            }
                         }
                     }
                     else
@@ -472,14 +468,8 @@ namespace ReSI.Config
                         // Without host lists, connections are shared by matching address and port.
                         sshcon =
                             rcon.SshConnections.FirstOrDefault(
-                                s => s.Address == fwaddr.Value && s.Port == sshport);
-                        if (sshcon != null)
-                        {
-                            sshcon.Forwardings.Add(sshfw);
-                            continue;
-                        }
-
-                        sshcon = new SshConnection(fwaddr.Value, sshport) { NoShellParsing = xnoshellparsing != null && bool.Parse(xnoshellparsing.Value) };
+                                s => s.Address == fwaddr.Value && s.Port == sshport)
+                            ?? new SshConnection(fwaddr.Value, sshport) { NoShellParsing = xnoshellparsing != null && bool.Parse(xnoshellparsing.Value) };
                     }
 
                     // Each dynamic element expands into its own SOCKS forwarding to targetaddr;
@@ -528,7 +518,11 @@ namespace ReSI.Config
                         sshcon.Forwardings.Add(sshfw);
                     }
 
-                    rcon.SshConnections.Add(sshcon);
+                    // A shared connection is already in the site.
+                    if (!rcon.SshConnections.Contains(sshcon))
+                    {
+                        rcon.SshConnections.Add(sshcon);
+                    }
                 }
 
                 // The account is added to the maintainers once, when the first fbz is imported.

@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using ReSI.Configurators;
+using ReSI.Crypto;
+using ReSI.Models;
+using ReSI.SSH;
+using ReSI.ViewModels;
+using Xunit;
+
+namespace ReSI.Tests
+{
+    public class ConfigTests
+    {
+        public ConfigTests()
+        {
+            TestEnvironment.Init();
+            var config = Path.Combine(MainWindowViewModel.ReSIFolder(), XmlConfigurator.ConfigfileName);
+            if (File.Exists(config))
+                File.Delete(config);
+        }
+
+        private static MainWindowViewModel Config()
+        {
+            var config = new MainWindowViewModel { ClearKey = Guid.NewGuid().ToString() };
+            var maintainer = new Maintainer { ID = 1, Name = "Tester", Loginname = "tester", PrivateKey = new SshPrivateKey { ClearKey = "private key text" } };
+            config.Maintainers.Add(maintainer);
+            config.Commands.Add(new Command(1, "RDP", "mstsc", "/v:%HOST%:%PORT%"));
+            var site = new RendezvousConnection { ID = 1, Name = "Plant", CenterID = "7", Maintainer = maintainer };
+            var connection = new SshConnection("box.example", 2222);
+            connection.Forwardings.Add(new SshForwarding { LocalBound = "127.0.0.1", LocalPort = 13389, RemoteBound = "127.0.0.1", RemotePort = 3389, CenterID = "1", Name = "Panel", Command = config.Commands[0] });
+            site.SshConnections.Add(connection);
+            config.RendezvousConnections.Add(site);
+            config.HistoryEntries.Add(new HistoryEntry { Who = "Tester", Where = "Plant", Why = "check", StartTime = new DateTime(2026, 1, 2, 3, 4, 5) });
+            return config;
+        }
+
+        [Fact]
+        public void A_saved_config_loads_back_equal_and_clean_and_a_change_makes_it_dirty()
+        {
+            var config = Config();
+            XmlConfigurator.SaveConfig(config);
+            Assert.False(XmlConfigurator.IsConfigDirty(config));
+
+            var loaded = XmlConfigurator.LoadConfig<MainWindowViewModel>();
+            loaded.ResolveIds();
+
+            Assert.False(XmlConfigurator.IsConfigDirty(loaded));
+            Assert.Equal(config.ClearKey, loaded.ClearKey);
+            Assert.Equal(XmlConfigurator.LatestConfigVersion, loaded.ConfigVersion);
+            var site = Assert.Single(loaded.RendezvousConnections);
+            Assert.Same(loaded.Maintainers[0], site.Maintainer);
+            Assert.Equal("private key text", site.Maintainer.PrivateKey.ClearKey);
+            var connection = Assert.Single(site.SshConnections);
+            Assert.Same(site, connection.ParentConnection);
+            Assert.Equal(2222, connection.Port);
+            var forwarding = Assert.Single(connection.Forwardings);
+            Assert.Same(loaded.Commands[0], forwarding.Command);
+            Assert.Equal("check", loaded.HistoryEntries.Single().Why);
+
+            forwarding.Name = "Renamed";
+            Assert.True(XmlConfigurator.IsConfigDirty(loaded));
+        }
+
+        [Fact]
+        public void A_change_deep_in_the_config_reaches_the_view_model_for_the_autosave()
+        {
+            var config = Config();
+            config.AttachToCommandsChanges();
+            var changes = 0;
+            config.ObjectChanged += (s, e) => changes++;
+
+            int Changed(Action change)
+            {
+                var before = changes;
+                change();
+                return changes - before;
+            }
+
+            Assert.NotEqual(0, Changed(() => config.RendezvousConnections[0].SshConnections[0].Forwardings[0].Name = "Renamed"));
+            Assert.NotEqual(0, Changed(() => config.Commands[0].Arguments = "/v:%HOST%"));
+            Assert.NotEqual(0, Changed(() => config.Maintainers[0].RememberedRecordingFbzList.Add(new RememberedFbz { RconId = 1, ForwardingId = "1" })));
+
+            // Window state is not part of the config.
+            Assert.Equal(0, Changed(() => config.StatusText = "Ready"));
+            Assert.Equal(0, Changed(() => config.RendezvousConnections[0].SshConnections[0].Forwardings[0].RemoteStatus = true));
+        }
+
+        [Theory]
+        [InlineData("1.0")]
+        [InlineData("1.1")]
+        public void Values_decrypt_with_the_password_they_were_encrypted_with_only(string version)
+        {
+            var configVersion = new Version(version);
+            var right = ConfigCrypto.ToSecureString("right");
+            var wrong = ConfigCrypto.ToSecureString("wrong");
+
+            var encrypted = ConfigCrypto.Encrypt("secret key", right, configVersion);
+
+            Assert.NotEqual(encrypted, ConfigCrypto.Encrypt("secret key", right, configVersion));
+            Assert.Equal("secret key", ConfigCrypto.Decrypt(encrypted, right, configVersion));
+            try
+            {
+                Assert.NotEqual("secret key", ConfigCrypto.Decrypt(encrypted, wrong, configVersion));
+            }
+            catch (CryptographicException)
+            {
+            }
+        }
+
+        [Fact]
+        public void The_config_key_proves_the_password_it_was_saved_with()
+        {
+            var config = Config();
+            var key = config.ClearKey;
+            XmlConfigurator.SaveConfig(config);
+
+            Assert.Equal(key, XmlConfigurator.LoadConfig<MainWindowViewModel>().ClearKey);
+
+            ConfigCrypto.ConfigPassword = ConfigCrypto.ToSecureString("another password");
+            Assert.Throws<CryptographicException>(() => XmlConfigurator.LoadConfig<MainWindowViewModel>().ClearKey);
+        }
+
+        [Fact]
+        public void The_free_ids_and_names_follow_the_highest_and_the_taken_ones()
+        {
+            var config = Config();
+            config.RendezvousConnections.Add(new RendezvousConnection { ID = 5, Name = "Plant (2)" });
+
+            Assert.Equal(6, config.GetFreeRendezvousId());
+            Assert.Equal(8, config.GetFreeRendezvousId(new[] { new RendezvousConnection { ID = 7 } }));
+            Assert.Equal("Plant (3)", config.GetFreeRendezvousName("Plant"));
+            Assert.Equal("Tester (2)", config.GetFreeRoleName("Tester"));
+            Assert.Equal(2, config.GetFreeCommandId());
+        }
+    }
+}
