@@ -88,8 +88,11 @@ namespace ReSI.Tests
                 </FBZ></RESI>");
 
             connection.StartBlocking(connection.ParentConnection.Maintainer, connection.ParentConnection, "", true);
+            var open = forwarding.RemoteStatus;
             connection.StopBlocking();
 
+            Assert.True(open);
+            Assert.Null(forwarding.RemoteStatus);
             Assert.Equal(ApiVersion.Version73, connection.ApiVersion);
             Assert.Equal("Plant North", connection.ParentConnection.Name);
             Assert.Equal("granted", connection.RequestAccessStatus);
@@ -97,7 +100,6 @@ namespace ReSI.Tests
             Assert.Equal("HMI", forwarding.FuserDescription);
             Assert.True(forwarding.Recording);
             Assert.True(forwarding.Shared);
-            Assert.Null(forwarding.RemoteStatus);
         }
 
         [Fact]
