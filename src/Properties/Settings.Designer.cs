@@ -28,7 +28,7 @@ namespace ReSI.Properties
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool AutoCheckForUpdates
         {
             get => ((bool)(this["AutoCheckForUpdates"]));
