@@ -102,8 +102,6 @@ namespace ReSI.Models
             }
         }
 
-        public override string ToString() => Name;
-
         private static string Fill(string text, SshForwarding forwarding)
         {
             return (text ?? string.Empty).Replace("%HOST%", forwarding.LocalBound).Replace("%PORT%", forwarding.LocalPort.ToString());

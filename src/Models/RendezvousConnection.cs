@@ -115,8 +115,6 @@ namespace ReSI.Models
             }
         }
 
-        public override string ToString() => Name;
-
         /// <summary>
         /// Connections added here get this site as their parent, pass their changes on and report
         /// their connection state as the site's.

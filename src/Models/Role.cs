@@ -111,7 +111,5 @@ namespace ReSI.Models
         /// Recording approvals the user asked to remember, per site and forwarding.
         /// </summary>
         public ObservableCollection<RememberedFbz> RememberedRecordingFbzList { get; set; }
-
-        public override string ToString() => Name;
     }
 }

@@ -249,7 +249,8 @@ namespace ReSI.ViewModels
         }
 
         /// <summary>
-        /// The open terminal windows, one per SSH connection.
+        /// The open terminal windows, one per SSH connection. The setter keeps Mono's XML serializer
+        /// from reading the (window) type of a property it skips.
         /// </summary>
         [XmlIgnore]
         public List<Window> Terminals

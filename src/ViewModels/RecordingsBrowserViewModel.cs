@@ -75,14 +75,11 @@ namespace ReSI.ViewModels
         }
 
         /// <summary>
-        /// Downloads still running are cancelled by the view; nothing else is held.
+        /// The view cancels the downloads still running before it closes; the list holds nothing
+        /// else that needs releasing.
         /// </summary>
         public void Close()
         {
-            foreach (var recording in Recordings.Where(r => r.Downloader != null))
-            {
-                recording.Downloader.Cancel();
-            }
         }
 
         private void OnOwnThread(Action action)

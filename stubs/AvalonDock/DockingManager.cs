@@ -78,20 +78,6 @@ namespace AvalonDock
             set => SetValue(ActiveContentProperty, value);
         }
 
-        /// <summary>
-        /// The template used for the body of every document and tool; by default the implicit
-        /// DataTemplate of the item's type is used.
-        /// </summary>
-        public DataTemplateSelector LayoutItemTemplateSelector
-        {
-            get => _documents.ContentTemplateSelector;
-            set
-            {
-                _documents.ContentTemplateSelector = value;
-                _tools.ContentTemplateSelector = value;
-            }
-        }
-
         internal IEnumerable<object> Items => (_tools.ItemsSource ?? new object[0]).Cast<object>().Concat((_documents.ItemsSource ?? new object[0]).Cast<object>());
 
         internal static string ContentIdOf(object item) => item?.GetType().GetProperty("ContentId")?.GetValue(item, null) as string;

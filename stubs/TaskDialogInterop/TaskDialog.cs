@@ -9,7 +9,6 @@ namespace TaskDialogInterop
     {
         None,
         Information,
-        Warning,
         Error,
         Shield
     }

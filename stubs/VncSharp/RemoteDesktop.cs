@@ -22,18 +22,15 @@ namespace VncSharp
 
     public class ConnectEventArgs : EventArgs
     {
-        public ConnectEventArgs(int width, int height, string name)
+        public ConnectEventArgs(int width, int height)
         {
             DesktopWidth = width;
             DesktopHeight = height;
-            DesktopName = name;
         }
 
         public int DesktopWidth { get; }
 
         public int DesktopHeight { get; }
-
-        public string DesktopName { get; }
     }
 
     public delegate void ConnectCompleteHandler(object sender, ConnectEventArgs e);
@@ -57,12 +54,9 @@ namespace VncSharp
 
         public bool IsConnected => _client != null && _client.Connected;
 
-        public bool Scaled { get; private set; }
-
         public void Connect(string host, bool viewOnly, bool scaled)
         {
             _viewOnly = viewOnly;
-            Scaled = scaled;
             _client = new TcpClient(host, VncPort);
             _stream = _client.GetStream();
 
@@ -98,15 +92,16 @@ namespace VncSharp
                 }
             }
 
-            // ClientInit (shared session), then ServerInit: size, pixel format and desktop name.
+            // ClientInit (shared session), then ServerInit: size, pixel format and desktop name (read
+            // past).
             Write(new byte[] { 1 });
             var size = Read(4);
             Read(16);
-            var name = Encoding.UTF8.GetString(Read((int)ReadUInt32()));
+            Read((int)ReadUInt32());
 
             var stream = _stream;
             new Thread(() => Watch(stream)) { IsBackground = true, Name = "VNC " + host + ":" + VncPort }.Start();
-            ConnectComplete?.Invoke(this, new ConnectEventArgs(size[0] << 8 | size[1], size[2] << 8 | size[3], name));
+            ConnectComplete?.Invoke(this, new ConnectEventArgs(size[0] << 8 | size[1], size[2] << 8 | size[3]));
         }
 
         public void Disconnect()
@@ -126,9 +121,11 @@ namespace VncSharp
             _viewOnly = viewOnly;
         }
 
+        /// <summary>
+        /// This viewer draws no picture, so there is nothing to scale.
+        /// </summary>
         public void SetScalingMode(bool scaled)
         {
-            Scaled = scaled;
         }
 
         /// <summary>

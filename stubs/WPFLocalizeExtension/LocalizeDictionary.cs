@@ -7,11 +7,7 @@ using WPFLocalizeExtension.Providers;
 
 namespace WPFLocalizeExtension.Providers
 {
-    public interface ILocalizationProvider
-    {
-    }
-
-    public class ResxLocalizationProvider : ILocalizationProvider
+    public class ResxLocalizationProvider
     {
         /// <summary>
         /// The cultures texts are looked up in, in order.
@@ -28,7 +24,7 @@ namespace WPFLocalizeExtension.Engine
 
         public static LocalizeDictionary Instance { get; } = new LocalizeDictionary();
 
-        public ILocalizationProvider DefaultProvider { get; set; } = new ResxLocalizationProvider();
+        public ResxLocalizationProvider DefaultProvider { get; } = new ResxLocalizationProvider();
 
         public CultureInfo Culture
         {

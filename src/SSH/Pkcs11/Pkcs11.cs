@@ -97,7 +97,6 @@ namespace ReSI.SSH.Pkcs11
             OpenSession = Bind<OpenSessionDelegate>("C_OpenSession");
             CloseSession = Bind<CloseSessionDelegate>("C_CloseSession");
             Login = Bind<LoginDelegate>("C_Login");
-            Logout = Bind<LogoutDelegate>("C_Logout");
             FindObjectsInit = Bind<FindObjectsInitDelegate>("C_FindObjectsInit");
             FindObjects = Bind<FindObjectsDelegate>("C_FindObjects");
             FindObjectsFinal = Bind<FindObjectsFinalDelegate>("C_FindObjectsFinal");
@@ -114,7 +113,6 @@ namespace ReSI.SSH.Pkcs11
         public OpenSessionDelegate OpenSession { get; }
         public CloseSessionDelegate CloseSession { get; }
         public LoginDelegate Login { get; }
-        public LogoutDelegate Logout { get; }
         public FindObjectsInitDelegate FindObjectsInit { get; }
         public FindObjectsDelegate FindObjects { get; }
         public FindObjectsFinalDelegate FindObjectsFinal { get; }
@@ -130,31 +128,17 @@ namespace ReSI.SSH.Pkcs11
     {
         public Pkcs11Exception(string method, Ckr result) : base($"{method} failed: {result}")
         {
-            Method = method;
-            Result = result;
         }
-
-        public string Method { get; }
-
-        public Ckr Result { get; }
     }
 
     public class Pkcs11TokenInfo
     {
-        public readonly uint SlotId;
         public readonly string Label;
-        public readonly string ManufacturerId;
-        public readonly string Model;
-        public readonly string SerialNumber;
         public readonly Pkcs11TokenFlags TokenFlags;
 
         internal Pkcs11TokenInfo(uint slotId, CkTokenInfo info)
         {
-            SlotId = slotId;
             Label = Encoding.UTF8.GetString(info.Label).TrimEnd();
-            ManufacturerId = Encoding.UTF8.GetString(info.ManufacturerId).TrimEnd();
-            Model = Encoding.UTF8.GetString(info.Model).TrimEnd();
-            SerialNumber = Encoding.UTF8.GetString(info.SerialNumber).TrimEnd();
             TokenFlags = new Pkcs11TokenFlags(info.Flags);
         }
     }

@@ -9,8 +9,6 @@ namespace ReSI.SSH.Pkcs11
   /// </summary>
   public static class CKF
   {
-    public const uint CKF_RW_SESSION = 0x00000002;
-    public const uint CKF_SERIAL_SESSION = 0x00000004;
     public const uint CKF_OS_LOCKING_OK = 0x00000002;
     public const uint CKF_LOGIN_REQUIRED = 0x00000004;
     public const uint CKF_PROTECTED_AUTHENTICATION_PATH = 0x00000100;
