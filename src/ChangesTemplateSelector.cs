@@ -52,7 +52,7 @@ namespace ReSI {
                         if (o != null) {
                             {
                                 var y = x[1] as Maintainer;
-                                if (y != null) return RendezvousConnectionItemTemplate;
+                                if (y != null) return RendezvousConnectionMaintainerItemTemplate;
                             }
                             {
                                 var y = x[1] as SshConnection;

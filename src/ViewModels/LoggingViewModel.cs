@@ -13,6 +13,11 @@ namespace ReSI.ViewModels
         private LoggingSeverity _minLogLevel;
         public ObservableCollection<LoggingEntry> LoggingEntries { get; set; }
 
+        /// <summary>
+        /// The id the log pane is saved under in the window layout.
+        /// </summary>
+        public string ContentId => "Logging";
+
         public LoggingSeverity MinLogLevel
         {
             get => _minLogLevel;

@@ -270,13 +270,6 @@ namespace ReSI.ViewModels
         public ObservableCollection<Plugin> Plugins { get; } = new ObservableCollection<Plugin>();
 
         /// <summary>
-        /// The themes to choose from: the built-in one and those of the theme plugins.
-        /// </summary>
-        [XmlIgnore]
-        public IEnumerable<string> Themes =>
-            new[] { Settings.Default.Properties["Theme"].DefaultValue.ToString() }.Concat(Plugins.Where(p => p.PluginType == PluginType.Theme).Select(p => p.Name));
-
-        /// <summary>
         /// The network adapters a mapping interface can be chosen from.
         /// </summary>
         [XmlIgnore]

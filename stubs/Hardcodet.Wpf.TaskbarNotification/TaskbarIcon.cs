@@ -1,6 +1,7 @@
 // Stand-in for the Hardcodet.Wpf.TaskbarNotification library, written from the program's callers:
 // a notification-area icon (the framework's NotifyIcon) that raises TrayMouseDoubleClick and shows
-// a custom balloon as a popup for a while.
+// a custom balloon as a popup for a while. The icon leaves the notification area when the
+// application shuts down.
 using System;
 using System.Windows;
 using System.Windows.Controls.Primitives;
@@ -16,12 +17,14 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         private readonly Forms.NotifyIcon _notifyIcon;
         private Popup _balloon;
+        private bool _disposed;
 
         public TaskbarIcon()
         {
             Visibility = Visibility.Collapsed;
             _notifyIcon = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Visible = true };
             _notifyIcon.DoubleClick += (s, e) => RaiseEvent(new RoutedEventArgs(TrayMouseDoubleClickEvent, this));
+            Dispatcher.ShutdownStarted += (s, e) => Dispose();
         }
 
         public event RoutedEventHandler TrayMouseDoubleClick
@@ -68,6 +71,9 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public void Dispose()
         {
+            if (_disposed)
+                return;
+            _disposed = true;
             _notifyIcon.Visible = false;
             _notifyIcon.Dispose();
         }

@@ -52,7 +52,6 @@ namespace ReSI.Tests
             Assert.Equal("viewer.exe", viewer.FileName);
             Assert.Same(viewer, connection.Forwardings[0].Command);
             Assert.Equal("RDP", connection.Forwardings[1].Command.Name);
-            Assert.Contains("Dark", config.Themes);
         }
 
         [Fact]
