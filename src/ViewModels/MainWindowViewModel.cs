@@ -50,7 +50,6 @@ namespace ReSI.ViewModels
         public MainWindowViewModel()
         {
             Title = "Connections";
-            ConfigVersion = Configurators.XmlConfigurator.LatestConfigVersion;
             RendezvousConnections = new ObservableCollection<RendezvousConnection>();
             Maintainers = new ObservableCollection<Maintainer>();
             Operators = new ObservableCollection<Operator>();

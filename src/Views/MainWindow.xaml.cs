@@ -397,7 +397,7 @@ namespace ReSI.Views
                 else
                 {
                     // use config without password from usb
-                    viewModel = new MainWindowViewModel();
+                    viewModel = new MainWindowViewModel {ConfigVersion = XmlConfigurator.LatestConfigVersion};
                     // With no password, a random 24-letter password is set, so ConfigPassword is
                     // non-null for any later encryption in this session.
                     ConfigPassword = ConfigCrypto.ToSecureString(RandomString(24));

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using ReSI.Configurators;
 using ReSI.Crypto;
 using ReSI.Models;
@@ -21,9 +22,9 @@ namespace ReSI.Tests
                 File.Delete(config);
         }
 
-        private static MainWindowViewModel Config()
+        private static MainWindowViewModel Config(Version version = null)
         {
-            var config = new MainWindowViewModel { ClearKey = Guid.NewGuid().ToString() };
+            var config = new MainWindowViewModel { ConfigVersion = version ?? XmlConfigurator.LatestConfigVersion, ClearKey = Guid.NewGuid().ToString() };
             var maintainer = new Maintainer { ID = 1, Name = "Tester", Loginname = "tester", PrivateKey = new SshPrivateKey { ClearKey = "private key text" } };
             config.Maintainers.Add(maintainer);
             config.Commands.Add(new Command(1, "RDP", "mstsc", "/v:%HOST%:%PORT%"));
@@ -120,6 +121,22 @@ namespace ReSI.Tests
 
             ConfigCrypto.ConfigPassword = ConfigCrypto.ToSecureString("another password");
             Assert.Throws<CryptographicException>(() => XmlConfigurator.LoadConfig<MainWindowViewModel>().ClearKey);
+        }
+
+        [Fact]
+        public void A_config_saved_without_its_version_loads_without_one_and_opens_in_the_first_scheme()
+        {
+            var config = Config(new Version(1, 0));
+            XmlConfigurator.SaveConfig(config);
+            var file = Path.Combine(MainWindowViewModel.ReSIFolder(), XmlConfigurator.ConfigfileName);
+            File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "<ConfigVersion>.*</ConfigVersion>", ""));
+
+            var loaded = XmlConfigurator.LoadConfig<MainWindowViewModel>();
+
+            Assert.Null(loaded.ConfigVersion);
+            // MainWindow.LoadConfig reads a config without a version as 1.0.
+            loaded.ConfigVersion = new Version(1, 0);
+            Assert.Equal(config.ClearKey, loaded.ClearKey);
         }
 
         [Fact]
