@@ -94,6 +94,7 @@ namespace ReSI.Plugins
                         main.Theme = Settings.Default.Properties["Theme"].DefaultValue.ToString();
 
                     main.Plugins.Remove(_plugin);
+                    PluginFolder.ScanAndImport(main);
 
                     // Setting Done raises DeinstallDone here, before IsInstalled is cleared.
                     Done = true;

@@ -33,14 +33,12 @@ namespace ReSI.Plugins
         /// <summary>
         /// Adds each plugin not yet known to Plugins and its commands to the commands as plugin
         /// commands; a plugin command already in the config is updated in place. A plugin that
-        /// cannot be read is logged and skipped.
+        /// cannot be read is logged and skipped. A plugin command whose plugin folder is gone
+        /// leaves the commands.
         /// </summary>
         public static void ScanAndImport(MainWindowViewModel viewModel)
         {
-            if (!Directory.Exists(Path))
-                return;
-
-            foreach (var folder in Directory.GetDirectories(Path))
+            foreach (var folder in Directory.Exists(Path) ? Directory.GetDirectories(Path) : new string[0])
             {
                 var description = System.IO.Path.Combine(folder, DescriptionFile);
                 if (!File.Exists(description))
@@ -82,6 +80,12 @@ namespace ReSI.Plugins
                 {
                     Logging.Error("Unable to read plugin " + description, ex, false);
                 }
+            }
+
+            foreach (var command in viewModel.Commands.Where(c => c.IsPlugin && (c.Folder == null || !Directory.Exists(c.Folder))).ToList())
+            {
+                Logging.Debug("Removing command {0} of a removed plugin", command.Name);
+                viewModel.Commands.Remove(command);
             }
         }
     }

@@ -27,7 +27,7 @@ namespace ReSI.Tests
         }
 
         [Fact]
-        public void A_scanned_plugin_folder_gives_plugins_and_plugin_commands_that_forwardings_find_by_name()
+        public void A_scanned_plugin_folder_gives_plugins_and_plugin_commands_that_forwardings_find_by_name_until_the_plugin_is_gone()
         {
             if (Directory.Exists(PluginFolder.Path))
                 Directory.Delete(PluginFolder.Path, true);
@@ -52,6 +52,10 @@ namespace ReSI.Tests
             Assert.Equal("viewer.exe", viewer.FileName);
             Assert.Same(viewer, connection.Forwardings[0].Command);
             Assert.Equal("RDP", connection.Forwardings[1].Command.Name);
+
+            Directory.Delete(Path.Combine(PluginFolder.Path, "viewer"), true);
+            PluginFolder.ScanAndImport(config);
+            Assert.DoesNotContain(config.Commands, c => c.IsPlugin);
         }
 
         [Fact]
