@@ -217,7 +217,8 @@ namespace ReSI.SSH
         /// <summary>
         /// Connects with the role's login, applies the site XML and, unless only the config is
         /// updated, opens the forwardings and follows the box while connected. Throws when the
-        /// connection or the first XML fails; nothing stays connected then.
+        /// connection fails; nothing stays connected then, nor when the first XML cannot be read
+        /// (Parse reports that and stops the connection).
         /// </summary>
         public void StartBlocking(Role role, RendezvousConnection rendezvousConnection, string reason, bool update)
         {
@@ -245,7 +246,7 @@ namespace ReSI.SSH
                 else if (!NoShellParsing)
                     SshMaintainerShell.Parse(this, true);
 
-                if (update)
+                if (update || !IsConnected)
                     return;
 
                 foreach (var forwarding in Forwardings.ToList())

@@ -103,6 +103,30 @@ namespace ReSI.Tests
         }
 
         [Fact]
+        public void A_site_xml_that_cannot_be_read_ends_the_attempt_with_one_error_and_no_forwarding()
+        {
+            AppEnvironment.SetReadonly(true);
+            var forwarding = Forwarding();
+            var connection = _box.Connection(forwarding);
+            _box.Answer("list xml", "<RESI API=\"7.3\"><FBZ ID=\"7\">");
+            var errors = 0;
+            EventHandler<Logging.LoggingEventArgs> count = (s, e) => errors += e.Severity == LoggingSeverity.Error && e.ShowGui ? 1 : 0;
+            Logging.EntryAdded += count;
+            try
+            {
+                connection.StartBlocking(connection.ParentConnection.Maintainer, connection.ParentConnection, "", false);
+            }
+            finally
+            {
+                Logging.EntryAdded -= count;
+            }
+
+            Assert.False(connection.IsConnected);
+            Assert.False(forwarding.IsConnected);
+            Assert.Equal(1, errors);
+        }
+
+        [Fact]
         public void Host_keys_are_asked_for_written_when_trusted_and_refused_when_different()
         {
             var connection = _box.Connection();
