@@ -161,8 +161,11 @@ internal class Exporter : IDisposable
 				xmlElement6.InnerText = sshConnection.Address;
 				xmlElement4.AppendChild(xmlElement6);
 				XmlElement xmlElement7 = doc.CreateElement("name");
-				// Name and description go into CDATA so free text need not be escaped as markup.
-				xmlElement7.AppendChild(doc.CreateCDataSection(sshForwarding.FuserName));
+				// Name and description go into CDATA so free text need not be escaped as markup. A
+				// SOCKS forwarding is named after its port on import, so the name it was expanded
+				// from is written.
+				string portSuffix = " - " + sshForwarding.TargetPort.ToString(CultureInfo.InvariantCulture);
+				xmlElement7.AppendChild(doc.CreateCDataSection(sshForwarding.IsSocks && sshForwarding.FuserName.EndsWith(portSuffix) ? sshForwarding.FuserName.Substring(0, sshForwarding.FuserName.Length - portSuffix.Length) : sshForwarding.FuserName));
 				xmlElement4.AppendChild(xmlElement7);
 				XmlElement xmlElement8 = doc.CreateElement("fuserdesc");
 				xmlElement8.AppendChild(doc.CreateCDataSection(sshForwarding.FuserDescription));

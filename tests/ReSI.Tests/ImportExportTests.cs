@@ -202,10 +202,7 @@ nnfymbPBlmEVLL3wHiYzAAAAAAECAwQF
             }
         }
 
-        /// <summary>
-        /// The export names a SOCKS forwarding after its first port, so its name is left out.
-        /// </summary>
         private static IEnumerable<string> Describe(SshConnection connection) => connection.Forwardings.Select(f =>
-            $"{f.CenterID} {f.RemotePort} {f.LocalBound}:{f.LocalPort} s7={f.IsS7} socks={f.IsSocks} {f.TargetAddr}:{f.TargetPort} {(f.IsSocks ? "" : f.FuserName)} {f.FuserDescription} {f.Command?.Name}");
+            $"{f.CenterID} {f.RemotePort} {f.LocalBound}:{f.LocalPort} s7={f.IsS7} socks={f.IsSocks} {f.TargetAddr}:{f.TargetPort} {f.Name} {f.FuserName} {f.FuserDescription} {f.Command?.Name}");
     }
 }
