@@ -682,10 +682,12 @@ namespace ReSI.SSH
 
         /// <summary>
         /// The key on the smart card, waited for until a card is present or the wait is cancelled.
+        /// The wait is reported only when the first look finds no card, so a card that is there
+        /// opens no wait window.
         /// </summary>
         private IPrivateKeySource SmartCardKeySource()
         {
-            WaitForSmartCard?.Invoke(this, new SshWaitForSmartcardEventArgs(false));
+            var waiting = false;
             try
             {
                 while (true)
@@ -701,12 +703,19 @@ namespace ReSI.SSH
                     if (_smartCardSearchCancelled)
                         throw new OperationCanceledException(Resources.NoSmartCard);
 
+                    if (!waiting)
+                    {
+                        waiting = true;
+                        WaitForSmartCard?.Invoke(this, new SshWaitForSmartcardEventArgs(false));
+                    }
+
                     Thread.Sleep(500);
                 }
             }
             finally
             {
-                WaitForSmartCardDone?.Invoke(this, new SshWaitForSmartcardEventArgs(false));
+                if (waiting)
+                    WaitForSmartCardDone?.Invoke(this, new SshWaitForSmartcardEventArgs(false));
             }
         }
 
