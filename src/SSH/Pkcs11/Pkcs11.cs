@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -9,7 +10,7 @@ namespace ReSI.SSH.Pkcs11
 {
     /// <summary>
     /// A PKCS#11 module (the smart card reader's library) loaded and initialized; disposing it
-    /// finalizes and unloads it.
+    /// unloads it, and the last open instance of the module finalizes it.
     /// </summary>
     public class Pkcs11 : IDisposable
     {
@@ -17,6 +18,12 @@ namespace ReSI.SSH.Pkcs11
         /// How long a call into the module may take before it counts as hung.
         /// </summary>
         public static TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(15);
+
+        /// <summary>
+        /// The open instances per loaded module. C_Finalize ends the module for the whole process,
+        /// so only the last instance to close calls it.
+        /// </summary>
+        private static readonly Dictionary<IntPtr, int> OpenCounts = new Dictionary<IntPtr, int>();
 
         private IntPtr _module;
 
@@ -34,10 +41,15 @@ namespace ReSI.SSH.Pkcs11
 
             NativeMethods = new Pkcs11NativeMethods(_module);
             var args = new CkCInitializeArgs { Flags = useOsLocking ? CKF.CKF_OS_LOCKING_OK : 0 };
-            if (!TimeoutHelper.TryExecute(() => NativeMethods.Initialize(args), Timeout, out var result))
-                throw new Pkcs11Exception("C_Initialize", Ckr.Timeout);
-            if (result != Ckr.Ok && result != Ckr.CryptokiAlreadyInitialized)
-                throw new Pkcs11Exception("C_Initialize", result);
+            lock (OpenCounts)
+            {
+                if (!TimeoutHelper.TryExecute(() => NativeMethods.Initialize(args), Timeout, out var result))
+                    throw new Pkcs11Exception("C_Initialize", Ckr.Timeout);
+                if (result != Ckr.Ok && result != Ckr.CryptokiAlreadyInitialized)
+                    throw new Pkcs11Exception("C_Initialize", result);
+                OpenCounts.TryGetValue(_module, out var count);
+                OpenCounts[_module] = count + 1;
+            }
         }
 
         public Pkcs11Slot[] GetSlots(bool tokenPresent)
@@ -62,7 +74,20 @@ namespace ReSI.SSH.Pkcs11
             if (_module == IntPtr.Zero)
                 return;
 
-            TimeoutHelper.TryExecute(() => NativeMethods.FinalizeModule(IntPtr.Zero), Timeout, out _);
+            lock (OpenCounts)
+            {
+                var count = OpenCounts[_module] - 1;
+                if (count > 0)
+                {
+                    OpenCounts[_module] = count;
+                }
+                else
+                {
+                    OpenCounts.Remove(_module);
+                    TimeoutHelper.TryExecute(() => NativeMethods.FinalizeModule(IntPtr.Zero), Timeout, out _);
+                }
+            }
+
             FreeLibrary(_module);
             _module = IntPtr.Zero;
         }
