@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ReSI.Models;
 using ReSI.Plugins;
 using ReSI.SSH;
@@ -70,9 +72,8 @@ namespace ReSI.Tests
             try
             {
                 var browser = new RecordingsBrowserViewModel(connection);
-                browser.Refresh().Wait();
 
-                Assert.False(browser.Busy);
+                Assert.True(SpinWait.SpinUntil(() => !browser.Busy, TimeSpan.FromSeconds(20)));
                 Assert.Equal(new[] { "11 Panel 2026-03-01 1000 500 webm True", "12 Panel 2026-03-02 2000 0  False" },
                              browser.Recordings.Select(r => $"{r.ID} {r.Name} {r.RawSize} {r.VideoSize} {r.VideoType} {r.IsConverting}"));
             }

@@ -63,22 +63,7 @@ namespace ReSI.Tests
         }
 
         [Fact]
-        public void A_config_update_connects_without_forwardings_and_stops_again()
-        {
-            var forwarding = Forwarding();
-            var connection = _box.Connection(forwarding);
-            connection.NoShellParsing = true;
-
-            connection.StartBlocking(connection.ParentConnection.Maintainer, connection.ParentConnection, "Config Update", true);
-
-            Assert.True(connection.IsConnected);
-            Assert.False(forwarding.IsConnected);
-            connection.StopBlocking();
-            Assert.False(connection.IsConnected);
-        }
-
-        [Fact]
-        public void The_site_xml_of_the_box_sets_status_names_and_recording()
+        public void A_config_update_reads_the_site_xml_into_status_names_and_recording_and_opens_no_forwarding()
         {
             AppEnvironment.SetReadonly(true);
             var forwarding = Forwarding();
@@ -87,10 +72,13 @@ namespace ReSI.Tests
                 <FORWARDING ID=""1""><PORT>{_echo.Port}</PORT><OPEN>true</OPEN><NAME>Panel</NAME><FUSERDESC>HMI</FUSERDESC><ACCESS>vnc</ACCESS><SHARE>team</SHARE></FORWARDING>
                 </FBZ></RESI>");
 
-            connection.StartBlocking(connection.ParentConnection.Maintainer, connection.ParentConnection, "", true);
+            connection.StartBlocking(connection.ParentConnection.Maintainer, connection.ParentConnection, "Config Update", true);
             var open = forwarding.RemoteStatus;
+            Assert.True(connection.IsConnected);
+            Assert.False(forwarding.IsConnected);
             connection.StopBlocking();
 
+            Assert.False(connection.IsConnected);
             Assert.True(open);
             Assert.Null(forwarding.RemoteStatus);
             Assert.Equal(ApiVersion.Version73, connection.ApiVersion);
