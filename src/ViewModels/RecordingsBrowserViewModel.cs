@@ -45,10 +45,10 @@ namespace ReSI.ViewModels
         /// Reads the list from the box on a worker; the list is replaced on the thread that made the
         /// view model.
         /// </summary>
-        public Task Refresh()
+        public void Refresh()
         {
             Busy = true;
-            return Task.Run(() =>
+            Task.Run(() =>
             {
                 try
                 {
