@@ -28,7 +28,7 @@ namespace ReSI.Config
         private string _filename;
         private System.Security.SecureString _secret;
 
-        public void Dispose() { }
+        public void Dispose() { _secret?.Dispose(); }
 
         public event PasswordNeededEventHandler PasswordNeeded;
 
@@ -122,7 +122,7 @@ namespace ReSI.Config
                     if (!string.IsNullOrEmpty(c)) {
                         if (!PrivateKeyFile.PrivateKeyIsValid(c))
                         {
-                            throw new System.Security.Cryptography.CryptographicException(Resources.InvalidPrivateKey + ": " + c);
+                            throw new System.Security.Cryptography.CryptographicException(Resources.InvalidPrivateKey);
                         }
                     }
 

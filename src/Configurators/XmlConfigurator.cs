@@ -78,23 +78,26 @@ namespace ReSI.Configurators
             var fileName = Path.Combine(MainWindowViewModel.ReSIFolder(), ConfigfileName);
             Logging.Info($@"Saving Config to {fileName}", new object[] { });
 
-            // Passing false truncates the file, so a save that fails mid-way leaves a partial file
-            // behind.
-            var streamReader = new StreamWriter(
-                fileName,
-                false
-            );
-
-            var xmlSerializer = new XmlSerializer(
-                model.GetType()
-            );
-            xmlSerializer.Serialize(streamReader, model);
-
-            streamReader.Close();
-
-            // The lock is released only on the success path; an exception in Serialize leaves the
-            // model locked for this thread.
-            ReleaseLock(model);
+            try
+            {
+                // Passing false truncates the file, so a save that fails mid-way leaves a partial
+                // file behind.
+                using (var streamReader = new StreamWriter(
+                           fileName,
+                           false
+                       ))
+                {
+                    var xmlSerializer = new XmlSerializer(
+                        model.GetType()
+                    );
+                    xmlSerializer.Serialize(streamReader, model);
+                }
+            }
+            finally
+            {
+                // Released also when the save throws, so later saves are not skipped.
+                ReleaseLock(model);
+            }
         }
 
         /// <summary>
@@ -114,17 +117,15 @@ namespace ReSI.Configurators
                 throw new FileNotFoundException(string.Format(Resources.FileNotFound, fileName));
             }
 
-            var streamReader = new StreamReader(
-                fileName
-            );
-
-            var xmlSerializer = new XmlSerializer(
-                typeof(T)
-            );
-            var model = (T)xmlSerializer.Deserialize(streamReader);
-
-            streamReader.Close();
-            return model;
+            using (var streamReader = new StreamReader(
+                       fileName
+                   ))
+            {
+                var xmlSerializer = new XmlSerializer(
+                    typeof(T)
+                );
+                return (T)xmlSerializer.Deserialize(streamReader);
+            }
         }
 
         /// <summary>

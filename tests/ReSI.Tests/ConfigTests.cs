@@ -65,6 +65,21 @@ namespace ReSI.Tests
         }
 
         [Fact]
+        public void A_save_or_load_that_fails_leaves_the_config_unlocked_and_its_file_closed()
+        {
+            var file = Path.Combine(MainWindowViewModel.ReSIFolder(), XmlConfigurator.ConfigfileName);
+            var unserializable = new System.Collections.Generic.Dictionary<string, string>();
+
+            Assert.ThrowsAny<Exception>(() => XmlConfigurator.SaveConfig(unserializable));
+            Assert.True(System.Threading.Tasks.Task.Run(() => XmlConfigurator.GetLock(unserializable)).Result);
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+
+            File.WriteAllText(file, "<MainWindowViewModel>");
+            Assert.ThrowsAny<Exception>(() => XmlConfigurator.LoadConfig<MainWindowViewModel>());
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        }
+
+        [Fact]
         public void A_change_deep_in_the_config_reaches_the_view_model_for_the_autosave()
         {
             var config = Config();

@@ -65,14 +65,18 @@ nnfymbPBlmEVLL3wHiYzAAAAAAECAwQF
 
         private static MainWindowViewModel NewConfig() => new MainWindowViewModel { KnownHostsFile = new SshKnownHostsFile() };
 
-        private static void Import(string file, MainWindowViewModel config, System.Action<AlreadyExistsEventArgs> answer = null)
+        /// <summary>Returns the passphrase the importer was handed, if it asked for one.</summary>
+        private static System.Security.SecureString Import(string file, MainWindowViewModel config, System.Action<AlreadyExistsEventArgs> answer = null)
         {
+            System.Security.SecureString passphrase = null;
             using (var importer = new Importer())
             {
-                importer.PasswordNeeded += (s, e) => e.Passphrase = ConfigCrypto.ToSecureString(ImportPassword);
+                importer.PasswordNeeded += (s, e) => e.Passphrase = passphrase = ConfigCrypto.ToSecureString(ImportPassword);
                 importer.AlreadyExists += (s, e) => answer?.Invoke(e);
                 importer.Import(file, config);
             }
+
+            return passphrase;
         }
 
         [Fact]
@@ -80,8 +84,10 @@ nnfymbPBlmEVLL3wHiYzAAAAAAECAwQF
         {
             var config = NewConfig();
 
-            Import(SampleFile(), config);
+            var passphrase = Import(SampleFile(), config);
 
+            // The importer clears the passphrase it cached when it is disposed.
+            Assert.Throws<System.ObjectDisposedException>(() => passphrase.Length);
             var maintainer = Assert.Single(config.Maintainers);
             Assert.Equal("tester", maintainer.Loginname);
             Assert.Equal(PrivateKey, maintainer.PrivateKey.ClearKey);
@@ -117,6 +123,21 @@ nnfymbPBlmEVLL3wHiYzAAAAAAECAwQF
             var hostKeys = config.KnownHostsFile.KnownHostsEntries;
             Assert.Contains(hostKeys, k => k.Hostnames.Contains("[10.0.0.9]:2200") && k.KeyType + " " + k.Key == BoxHostKey);
             Assert.Contains(hostKeys, k => k.Hostnames.Contains("10.0.0.8") && k.KeyType + " " + k.Key == SiteHostKey);
+        }
+
+        [Fact]
+        public void A_forwarding_over_the_host_list_of_an_earlier_one_shares_its_connection_and_expands_its_dynamic_ports()
+        {
+            var config = NewConfig();
+            const string hosts = "<sshconnection id=\"3\"><addr>10.0.0.8</addr></sshconnection>";
+
+            Import(File("hosts.resi", $@"<fbzconf version=""1.1""><fuser><name>Tester</name><loginname>tester</loginname></fuser><fbzs><fbz><name>Plant</name>
+    <forwarding id=""1""><port>22</port><s7port>2222</s7port>{hosts}</forwarding>
+    <forwarding id=""2""><port>1080</port><s7port>5000</s7port><targetaddr>192.168.0.20</targetaddr><dynamic>80</dynamic>{hosts}</forwarding>
+</fbz></fbzs></fbzconf>"), config);
+
+            var connection = Assert.Single(config.RendezvousConnections.Single().SshConnections);
+            Assert.Equal(new[] { "1 socks=False 0", "2 socks=True 80" }, connection.Forwardings.Select(f => $"{f.CenterID} socks={f.IsSocks} {f.TargetPort}"));
         }
 
         [Fact]
@@ -161,7 +182,8 @@ nnfymbPBlmEVLL3wHiYzAAAAAAECAwQF
         {
             var config = NewConfig();
 
-            Assert.Throws<CryptographicException>(() => Import(SampleFile("not a private key"), config));
+            var refused = Assert.Throws<CryptographicException>(() => Import(SampleFile("not a private key"), config));
+            Assert.DoesNotContain("not a private key", refused.Message);
             Assert.Empty(config.Maintainers);
         }
 
