@@ -290,11 +290,11 @@ namespace ReSI
             var installerUserConfig = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "user.config");
             var forceUpgrade = false;
 
-            // A user.config placed next to the executable by the installer replaces the per-user
-            // file, and forceUpgrade makes DoUpgrade migrate it even when the UpgradeRequired flag
-            // is already false.
-            if (File.Exists(installerUserConfig)) {
-                var current = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal);
+            // A user.config placed next to the executable by the installer becomes the per-user
+            // file while there is none yet, and forceUpgrade makes DoUpgrade migrate it even when
+            // the UpgradeRequired flag is already false. A per-user file saved since is kept.
+            var current = File.Exists(installerUserConfig) ? ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal) : null;
+            if (current != null && !File.Exists(current.FilePath)) {
                 Logging.Debug("Putting user.config in Place: {0}", current.FilePath);
                 var dir = Path.GetDirectoryName(current.FilePath);
                 if (!Directory.Exists(dir)) {

@@ -31,7 +31,7 @@ namespace ReSI {
             Regex regex;
             try {
                 // An invalid pattern matches everything instead of throwing.
-                regex = new Regex(filterstring.ToLower(), RegexOptions.IgnoreCase);
+                regex = new Regex(filterstring, RegexOptions.IgnoreCase);
             }
             catch (Exception) {
                 // ignore exception

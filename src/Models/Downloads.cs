@@ -18,12 +18,12 @@ namespace ReSI.Models
         {
             get => _progressPercentage;
             // Set runs before the check so listeners see the new value first. Reaching 100 with no
-            // Exception swaps the overlay to the success icon and raises Completed; a failed
-            // transfer also ends at 100 but keeps the error icon and raises nothing.
+            // Exception swaps the overlay to the success icon and raises Completed, once, since a
+            // repeated 100 changes nothing; a failed transfer also ends at 100 but keeps the error
+            // icon and raises nothing.
             set
             {
-                Set(ref _progressPercentage, value);
-                if (_progressPercentage == 100 && Exception == null)
+                if (Set(ref _progressPercentage, value) && _progressPercentage == 100 && Exception == null)
                 {
                     Overlay = (Application.Current.FindResource("Ok2Icon") as BitmapImage);
                     RaiseCompleted();

@@ -19,6 +19,7 @@ namespace ReSI.Models
         private static Logger _rootLogger;
         private static ConsoleAppender _consoleAppender;
         private static RollingFileAppender _fileAppender;
+        private static bool _noFileAppender;
         private static readonly List<LoggingEventArgs> DelayedEntries = new List<LoggingEventArgs>();
 
         public static string Logfile { get; private set; }
@@ -111,10 +112,11 @@ namespace ReSI.Models
             }
 
             // In a read-only environment no file appender is ever made, so the final call drops
-            // the entries held back, since they could never be written.
+            // the entries held back, since they could never be written, and no more are queued.
             if (AppEnvironment.IsReadOnly() && final)
             {
                 DelayedEntries.Clear();
+                _noFileAppender = true;
             }
 
             if (AppEnvironment.IsReadOnly() || _fileAppender!=null )
@@ -427,8 +429,8 @@ namespace ReSI.Models
 
         /// <summary>
         /// Every entry goes to EntryAdded, errors also go to ErrorOccured, and entries are queued
-        /// until the file appender exists. ShowGui is passed along but does not stop ErrorOccured
-        /// here.
+        /// until the file appender exists or the final Init of a read-only environment. ShowGui is
+        /// passed along but does not stop ErrorOccured here.
         /// </summary>
         private static void RaiseEntryAdded(LoggingEventArgs e)
         {
@@ -443,7 +445,7 @@ namespace ReSI.Models
                 RaiseErrorOccured(e);
              }               
 
-            if (_fileAppender == null)
+            if (_fileAppender == null && !_noFileAppender)
             {
                 DelayedEntries.Add(e);
             }

@@ -121,6 +121,11 @@ namespace ReSI.Models
         }
 
         /// <summary>
+        /// The items wired per observed collection, since a reset lists none of the items it took.
+        /// </summary>
+        private readonly Dictionary<object, List<object>> _wiredItems = new Dictionary<object, List<object>>();
+
+        /// <summary>
         /// Intended as a CollectionChanged handler. It forwards item ObjectChanged events as this
         /// object's ObjectChanged.
         /// </summary>
@@ -147,6 +152,8 @@ namespace ReSI.Models
                         evt.AddEventHandler(
                             item,
                             new ObjectChangedEventHandler(RaiseObjectChanged));
+                        if (!_wiredItems.ContainsKey(sender)) _wiredItems[sender] = new List<object>();
+                        _wiredItems[sender].Add(item);
                     }
 
                     break;
@@ -159,9 +166,20 @@ namespace ReSI.Models
                         evt.RemoveEventHandler(
                             item,
                             new ObjectChangedEventHandler(RaiseObjectChanged));
+                        if (_wiredItems.ContainsKey(sender)) _wiredItems[sender].Remove(item);
                     }
                     break;
-                // Replace, Move and Reset neither wire nor unwire items.
+                // Replaced items are unwired as removed ones and their successors wired as added
+                // ones; a reset unwires the wired items the collection no longer holds.
+                case NotifyCollectionChangedAction.Replace:
+                    UpdateListEvents<T>(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, e.OldItems));
+                    UpdateListEvents<T>(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, e.NewItems));
+                    return;
+                case NotifyCollectionChangedAction.Reset:
+                    var left = _wiredItems.ContainsKey(sender) ? _wiredItems[sender].Except(((System.Collections.IEnumerable)sender).Cast<object>()).ToList() : new List<object>();
+                    UpdateListEvents<T>(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, left));
+                    return;
+                // Move neither wires nor unwires items.
                 default:
                     Logging.Debug("Unhandled Action: " + e.Action);
                     break;

@@ -96,7 +96,16 @@ namespace ReSI.Tests
 
             Assert.NotEqual(0, Changed(() => config.RendezvousConnections[0].SshConnections[0].Forwardings[0].Name = "Renamed"));
             Assert.NotEqual(0, Changed(() => config.Commands[0].Arguments = "/v:%HOST%"));
-            Assert.NotEqual(0, Changed(() => config.Maintainers[0].RememberedRecordingFbzList.Add(new RememberedFbz { RconId = 1, ForwardingId = "1" })));
+            var remembered = new RememberedFbz { RconId = 1, ForwardingId = "1" };
+            Assert.NotEqual(0, Changed(() => config.Maintainers[0].RememberedRecordingFbzList.Add(remembered)));
+
+            // A replaced or cleared item is no longer part of the config; its successor is.
+            var replaced = config.HistoryEntries[0];
+            config.HistoryEntries[0] = new HistoryEntry { Who = "Tester" };
+            Assert.NotEqual(0, Changed(() => config.HistoryEntries[0].Why = "update"));
+            Assert.Equal(0, Changed(() => replaced.Why = "repair"));
+            config.Maintainers[0].RememberedRecordingFbzList.Clear();
+            Assert.Equal(0, Changed(() => remembered.AllowRecording = true));
 
             // Window state is not part of the config.
             Assert.Equal(0, Changed(() => config.StatusText = "Ready"));

@@ -61,6 +61,7 @@ namespace ReSI.Tests
             Assert.Equal(new[] { "Plant South" }, Found("south"));
             Assert.Equal(new[] { "Plant North" }, Found("TESTER"));
             Assert.Equal(new[] { "Plant South" }, Found("night.*shift"));
+            Assert.Equal(new[] { "Plant North" }, Found(@"Nort\S"));
             // An invalid pattern shows every site instead of failing.
             Assert.Equal(2, Found("[").Length);
 
