@@ -55,6 +55,11 @@ namespace ReSI.SSH
 
         private TimeSpan? _timeOut;
 
+        /// <summary>
+        /// Decodes the text of a run across reads, so a character split between two reads is kept.
+        /// </summary>
+        private Decoder _decoder;
+
         public ulong? FileSize
         {
             get => _filesize;
@@ -154,8 +159,6 @@ namespace ReSI.SSH
                     return;
                 }
 
-                SshCommand sshCommand = _client.SshClient.CreateCommand(_source);
-                IAsyncResult asyncResult = sshCommand.BeginExecute();
                 byte[] array = new byte[Buffersize];
                 // FileMode.OpenOrCreate does not truncate, so an older, longer file would keep its
                 // trailing bytes unless it is deleted first.
@@ -164,8 +167,12 @@ namespace ReSI.SSH
                     File.Delete(_destination);
                 }
 
+                // The destination is opened before the command starts, so a destination that
+                // cannot be written leaves no command running.
                 FileStream fileStream = new FileStream(_destination, FileMode.OpenOrCreate, FileAccess.Write);
                 BinaryWriter writer = new BinaryWriter(fileStream);
+                SshCommand sshCommand = _client.SshClient.CreateCommand(_source);
+                IAsyncResult asyncResult = sshCommand.BeginExecute();
                 _dispatcherTimer.Start();
                 _stopwatch.Reset();
                 _stopwatch.Start();
@@ -211,6 +218,7 @@ namespace ReSI.SSH
                 IAsyncResult asyncResult = sshCommand.BeginExecute();
                 byte[] array = new byte[Buffersize];
                 StringWriter stringWriter = new StringWriter(stringvalue);
+                _decoder = _client.SshClient.ConnectionInfo.Encoding.GetDecoder();
                 _dispatcherTimer.Start();
                 _stopwatch.Reset();
                 _stopwatch.Start();
@@ -242,14 +250,15 @@ namespace ReSI.SSH
             Completed += delegate(object sender, DownloadEventArgs args)
             {
                 Logging.Debug("DownloadBlocking Completed");
-                done = true;
+                // error is set before done, so the waiting thread never sees done without it.
                 error = args.ExitCode != 0;
+                done = true;
             };
             ExceptionOccured += delegate(object sender, DownloadEventArgs args)
             {
                 Logging.Debug("DownloadBlocking ExceptionOccured");
-                done = true;
                 error = true;
+                done = true;
             };
             Download(out var info);
             try
@@ -382,16 +391,18 @@ namespace ReSI.SSH
 
                     if (status.StringWriter != null)
                     {
-                        status.StringWriter.Write(_client.SshClient.ConnectionInfo.Encoding.GetString(array));
+                        var chars = new char[_decoder.GetCharCount(array, 0, num)];
+                        _decoder.GetChars(array, 0, num, chars, 0);
+                        status.StringWriter.Write(chars);
                         status.StringWriter.Flush();
                     }
                 }
 
                 Array.Clear(status.ByteArray, 0, status.ByteArray.Length);
-                // Completes only when the command has finished or been cancelled and nothing is
-                // left buffered, so trailing output is still read. The body always returns, so it
-                // runs at most once.
-                while (((status.CommandAsyncResult.IsCompleted || _canceltoken) && status.Stream.Length == 0))
+                // Completes only when the command has finished and nothing is left buffered, so
+                // trailing output is still read; a cancelled run ends in the cancel branch below.
+                // The body always returns, so it runs at most once.
+                while ((status.CommandAsyncResult.IsCompleted && status.Stream.Length == 0))
                 {
                     Logging.Debug(string.Format("Completed '{0}' (Cancel: {1}) (ExitCode: {2}): StdOut: '{3}' StdErr: '{4}'",
                         status.Command.CommandText, _canceltoken, status.Command.ExitStatus, status.Command.Result,
@@ -451,12 +462,33 @@ namespace ReSI.SSH
             catch (ObjectDisposedException ex)
             {
                 Logging.Debug(ex);
+                CleanUpAfterError(ar);
                 RaiseCompleted(new DownloadEventArgs(0));
             }
             catch (Exception ex2)
             {
+                CleanUpAfterError(ar);
                 RaiseExceptionOccured(ex2);
                 RaiseCompleted(new DownloadEventArgs(1));
+            }
+        }
+
+        /// <summary>
+        /// A failed read chain still releases its command, sinks and timer; the failure reported is
+        /// the one that ended the chain.
+        /// </summary>
+        private void CleanUpAfterError(IAsyncResult ar)
+        {
+            try
+            {
+                if (ar.AsyncState is AsyncStatus status)
+                {
+                    CleanUp(status);
+                }
+            }
+            catch (Exception)
+            {
+                // Already reported by the caller.
             }
         }
 
@@ -487,25 +519,37 @@ namespace ReSI.SSH
             // The timer is stopped first so that no progress tick fires after completion.
             _dispatcherTimer.Stop();
             _stopwatch.Stop();
-            status.Command.EndExecute(status.CommandAsyncResult);
-            status.Command.CancelAsync(false, 500);
-            status.Command.Dispose();
-            if (status.Writer != null)
+            try
             {
-                status.Writer.Close();
-                status.Writer.Dispose();
+                // A command still running is cancelled first, so ending it does not wait for it;
+                // a finished one is left as it is.
+                status.Command.CancelAsync(false, 500);
+                status.Command.EndExecute(status.CommandAsyncResult);
             }
-
-            if (status.FileStream != null)
+            catch (OperationCanceledException)
             {
-                status.FileStream.Close();
-                status.FileStream.Dispose();
+                // Cancelled above.
             }
-
-            if (status.StringWriter != null)
+            finally
             {
-                status.StringWriter.Close();
-                status.StringWriter.Dispose();
+                status.Command.Dispose();
+                if (status.Writer != null)
+                {
+                    status.Writer.Close();
+                    status.Writer.Dispose();
+                }
+
+                if (status.FileStream != null)
+                {
+                    status.FileStream.Close();
+                    status.FileStream.Dispose();
+                }
+
+                if (status.StringWriter != null)
+                {
+                    status.StringWriter.Close();
+                    status.StringWriter.Dispose();
+                }
             }
         }
 

@@ -170,6 +170,12 @@ namespace ReSI.Tests
             {
                 Assert.Equal("line 1\nline 2\n", new SshDownloader(connection, "getlog 7").DownloadBlocking());
                 Assert.Equal("", new SshDownloader(connection, "no such command") { ShowError = false }.DownloadBlocking());
+                // A character split between two reads stays whole.
+                var text = "x" + new string('ä', 100000);
+                _box.Answer("getlog 8", text);
+                Assert.Equal(text, new SshDownloader(connection, "getlog 8").DownloadBlocking());
+                // A destination that cannot be written starts no command.
+                new SshDownloader(connection, "getlog 9", Path.Combine(TestEnvironment.NewFolder(), "missing", "log.txt")).DownloadAsync();
 
                 var file = Path.Combine(TestEnvironment.NewFolder(), "log.txt");
                 var done = new ManualResetEventSlim();
@@ -185,11 +191,45 @@ namespace ReSI.Tests
                 Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
                 Assert.Equal(0, exitCode);
                 Assert.Equal("line 1\nline 2\n", File.ReadAllText(file));
+                Assert.DoesNotContain("getlog 9", _box.Commands());
             }
             finally
             {
                 connection.StopBlocking();
             }
+        }
+
+        [Fact]
+        public void A_running_download_ends_at_once_when_cancelled_or_cut_off_and_closes_its_file()
+        {
+            var connection = _box.Connection();
+            connection.NoShellParsing = true;
+            _box.Answer("getlog 10.sh", "echo start; sleep 30");
+            var file = Path.Combine(TestEnvironment.NewFolder(), "log.txt");
+            connection.StartBlocking(connection.ParentConnection.Maintainer, connection.ParentConnection, "", true);
+
+            SshDownloader.DownloadEventArgs Run(Action<SshDownloader> stop)
+            {
+                SshDownloader.DownloadEventArgs completed = null;
+                var done = new ManualResetEventSlim();
+                var downloader = new SshDownloader(connection, "getlog 10", file);
+                downloader.Completed += (s, e) =>
+                {
+                    completed = e;
+                    done.Set();
+                };
+                downloader.DownloadAsync();
+                Assert.True(SpinWait.SpinUntil(() => new FileInfo(file).Length > 0, TimeSpan.FromSeconds(10)));
+
+                stop(downloader);
+
+                Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+                using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+                return completed;
+            }
+
+            Assert.Equal("Cancelled", Run(downloader => downloader.Cancel()).Exception.Message);
+            Run(downloader => connection.StopBlocking());
         }
     }
 }
