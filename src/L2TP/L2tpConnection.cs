@@ -40,6 +40,7 @@ namespace ReSI.L2TP
         private Maintainer _maintainer;
         private string _reason;
         private DateTime _startTime;
+        private System.Windows.Threading.DispatcherTimer _timer;
 
         public string Type => "L2TP";
 
@@ -203,12 +204,12 @@ namespace ReSI.L2TP
 
             Stopwatch = new Stopwatch();
 
-            System.Windows.Threading.DispatcherTimer dispatcherTimer = new System.Windows.Threading.DispatcherTimer
+            _timer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(1)
             };
-            dispatcherTimer.Tick += _timer_Tick;
-            dispatcherTimer.Start();
+            _timer.Tick += _timer_Tick;
+            _timer.Start();
         }
 
         /// <summary>
@@ -322,6 +323,8 @@ namespace ReSI.L2TP
 
         public void RemovePhonebookEntry()
         {
+            // A removed profile polls no more.
+            _timer.Stop();
             if (_entry == null || _phoneBook == null)
                 return;
 

@@ -48,6 +48,8 @@ namespace ReSI.L2TP
             get { return _command; }
             set
             {
+                // The command replaced no longer counts as part of this target.
+                if (_command != null) _command.ObjectChanged -= RaiseObjectChanged;
                 Set(ref _command, value, true, "Command");
                 if (_command != null && _command.IsPlugin)
                 {

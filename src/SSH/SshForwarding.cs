@@ -124,6 +124,8 @@ namespace ReSI.SSH
             get { return _command; }
             set
             {
+                // The command replaced no longer counts as part of this forwarding.
+                if (_command != null) _command.ObjectChanged -= RaiseObjectChanged;
                 Set(ref _command, value);
                 // Plugin commands are identified by name and non-plugin commands by ID. Only one
                 // of PluginName and CommandId is set at any time.
@@ -339,10 +341,9 @@ namespace ReSI.SSH
 
                 _dynamicLocalPort = value;
 
-                // Turning dynamic allocation off assigns LocalPort to itself to run the port
-                // validation again. The equality check in LocalPort returns early, so this
-                // assignment only raises events when the value actually changes.
-                if (!_dynamicLocalPort) LocalPort = LocalPort; // trigger validation of port number
+                // Turning dynamic allocation off raises LocalPort's change again, as its setter
+                // does, so the configured port is validated again.
+                if (!_dynamicLocalPort) RaisePropertyChanged("LocalPort", !EffectiveDynamicLocalPort, null, null, true);
 
                 RaisePropertyChanged("DynamicLocalPort", true);
                 RaisePropertyChanged("EffectiveDynamicLocalPort");

@@ -81,8 +81,8 @@ namespace ReSI.SSH
         }
 
         /// <summary>
-        /// Parsed entries are appended to KnownHostsEntries without clearing it first, so each
-        /// reparse adds the entries again, giving duplicates.
+        /// Outside read-only mode the parsed entries replace those of KnownHostsEntries, since the
+        /// file holds them all; in read-only mode they are appended to the entries held in memory.
         /// </summary>
         public void ParseKnownHostsFile()
         {
@@ -120,6 +120,11 @@ namespace ReSI.SSH
                                 lines.Add(sr.ReadLine());
                             }
                         }
+                    }
+
+                    if (!AppEnvironment.IsReadOnly())
+                    {
+                        KnownHostsEntries.Clear();
                     }
 
                     foreach (var line in lines.Select(l => l.Trim()))

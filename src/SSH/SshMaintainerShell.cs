@@ -130,12 +130,11 @@ namespace ReSI.SSH
 
 
                     XAttribute centerid = forwarding.Attribute("ID");
-                    // This return ends the whole parse, not just this forwarding, so later
-                    // FORWARDING elements are skipped too.
+                    // Only this forwarding is skipped; the later FORWARDING elements are still read.
                     if (remotePortNode == null)
                     {
                         Logging.Debug("FwPortIsNull");
-                        return;
+                        continue;
                     }
 
                     // centerid is dereferenced without a check, so a FORWARDING without an ID
@@ -354,6 +353,7 @@ namespace ReSI.SSH
             }
 
             XElement[] fbzs = xml.Root.Descendants("FBZ").ToArray();
+            try
             {
                 foreach (RendezvousConnection rendezvousConnection in localrCons)
                 {
@@ -367,12 +367,12 @@ namespace ReSI.SSH
                         //FBZ removed - flag connections for deletion
                         Logging.Debug("REMOVABLE FBZ/SshConnection: {0}", rendezvousConnection.Name);
 
-                        // When a site has only one connection, the whole site goes. If no site of
-                        // that maintainer would remain, the maintainer is removed with it.
+                        // When a site has only one connection, the whole site goes. If no other site
+                        // of that maintainer remains, the maintainer is removed with it.
                         if (rendezvousConnection.SshConnections.Count() == 1)
                         {
 
-                            if (vm.RendezvousConnections.Any(r => r.MaintainerId == rendezvousConnection.MaintainerId))
+                            if (vm.RendezvousConnections.Any(r => r != rendezvousConnection && r.MaintainerId == rendezvousConnection.MaintainerId))
                             {
                                 changes.Add(rendezvousConnection, SshChangeAction.Remove);
                             }
@@ -611,18 +611,17 @@ namespace ReSI.SSH
                 sshConnection.RaiseChanged(changes);
             }
 
-
-            // The locks are released only on the normal path, so an exception thrown above leaves
-            // them held.
-            foreach (Maintainer rconmaintainer in maintlocked)
+            }
+            finally
             {
-                XmlConfigurator.ReleaseLock(rconmaintainer);
+                // The locks are released also when an exception is thrown above.
+                foreach (Maintainer rconmaintainer in maintlocked)
+                {
+                    XmlConfigurator.ReleaseLock(rconmaintainer);
+                }
             }
 
             Logging.Debug("Checking for Changes Done");
-
-
-            }
 
 
         }

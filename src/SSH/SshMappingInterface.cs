@@ -120,8 +120,8 @@ internal class SshMappingInterface {
 
 	public static string GetMappingInterfaceNetShId() {
 		const string q = "SELECT * FROM Win32_NetworkAdapter";
-		var searcher = new ManagementObjectSearcher { Query = new ObjectQuery( q ) };
-		var query = searcher.Get();
+		using var searcher = new ManagementObjectSearcher { Query = new ObjectQuery( q ) };
+		using var query = searcher.Get();
 		// Reads every adapter; InterfaceIndex is unboxed as uint and NetConnectionID may be null
 		// for adapters without a connection.
 		var objects = query.Cast<ManagementObject>();

@@ -38,12 +38,12 @@ internal static class SshOpenIdAuth {
 			using ( var key = Registry.CurrentUser.OpenSubKey( "Software\\Classes", true ) ) {
 				if ( key == null ) { throw new Exception( "Unable to open Registry" ); }
 
-				var cb = key.CreateSubKey( "resi-oidc" );
+				using var cb = key.CreateSubKey( "resi-oidc" );
 				if ( cb == null ) { throw new Exception( "Unable to create registry key for OIDC registration" ); }
 
 				cb.SetValue( "", "URL:resi-oidc" );
 				cb.SetValue( "URL Protocol", "" );
-				var command = cb.CreateSubKey( @"shell\open\command" );
+				using var command = cb.CreateSubKey( @"shell\open\command" );
 				if ( command == null ) { throw new Exception( "Unable to create registry key for OIDC command" ); }
 
 				command.SetValue( "", "\"" + Assembly.GetEntryAssembly()?.Location + "\" \"%1\"" );
@@ -64,6 +64,7 @@ internal static class SshOpenIdAuth {
 		// Stays empty on any failure or timeout; callers receive an empty string rather than an
 		// exception.
 		var password = string.Empty;
+		SshOpenIdAuthState state = null;
 
 		try {
 			using ( var client = new WebClient() ) {
@@ -99,7 +100,7 @@ internal static class SshOpenIdAuth {
 						// Add throws if the id is already pending, so each id may have only one
 						// login in flight.
 						Callbacks.Add( id,
-						               new SshOpenIdAuthState {
+						               state = new SshOpenIdAuthState {
 			                               Role = role, CodeVerifier = codeVerifier, TokenUrl = new Uri( tokenUrl ),
 			                               Callback = s => {
 				                               password = s;
@@ -117,9 +118,10 @@ internal static class SshOpenIdAuth {
 				}
 			}
 		} catch ( Exception ex ) { Logging.Error( ex, true ); } finally {
-			// Always removes the entry so a late callback for this id is rejected.
+			// Always removes this login's entry so a late callback for it is rejected; another
+			// login pending under the same id keeps its entry.
 			lock ( Callbacks ) {
-				if ( Callbacks.ContainsKey( id ) ) { Callbacks.Remove( id ); }
+				if ( Callbacks.TryGetValue( id, out var pending ) && pending == state ) { Callbacks.Remove( id ); }
 			}
 		}
 
@@ -145,7 +147,7 @@ internal static class SshOpenIdAuth {
 				try {
 					// Exchanges the code with the same verifier and redirect URI that were sent in
 					// the authorization request.
-					var payload = $"grant_type=authorization_code&code={code}" + "&code_verifier=" +
+					var payload = $"grant_type=authorization_code&code={HttpUtility.UrlEncode( code )}" + "&code_verifier=" +
 					              callback.CodeVerifier + "&client_id=" + callback.Role.OidcClientId +
 					              $"&redirect_uri={CallbackUri}";
 					Logging.Debug( "OIDC Token Request: " + callback.TokenUrl );
@@ -170,8 +172,12 @@ internal static class SshOpenIdAuth {
 				var content = reader.ReadToEnd();
 				if ( !string.IsNullOrEmpty( content ) ) {
 					Logging.Debug( content );
-					var msg = (string)JObject.Parse( content )[ "error_description" ];
-					if ( !string.IsNullOrEmpty( msg ) ) { Logging.Error( msg, true ); }
+					try {
+						var msg = (string)JObject.Parse( content )[ "error_description" ];
+						if ( !string.IsNullOrEmpty( msg ) ) { Logging.Error( msg, true ); }
+					} catch ( Newtonsoft.Json.JsonReaderException ) {
+						// A body that is no JSON, such as an error page, has no description to show.
+					}
 				}
 			}
 		} catch ( Exception ex ) { Logging.Error( ex, false ); }

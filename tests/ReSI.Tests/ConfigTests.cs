@@ -107,6 +107,20 @@ namespace ReSI.Tests
             config.Maintainers[0].RememberedRecordingFbzList.Clear();
             Assert.Equal(0, Changed(() => remembered.AllowRecording = true));
 
+            // A command the forwarding no longer uses is no longer part of it.
+            var forwarding = config.RendezvousConnections[0].SshConnections[0].Forwardings[0];
+            var dropped = new Command(5, "VNC", "vncviewer", "%HOST%");
+            forwarding.Command = dropped;
+            forwarding.Command = config.Commands[0];
+            Assert.Equal(0, Changed(() => dropped.Arguments = "%HOST%::%PORT%"));
+
+            // Turning the dynamic local port off raises the configured port's change again.
+            forwarding.DynamicLocalPort = true;
+            var portRaised = false;
+            forwarding.PropertyChanged += (s, e) => portRaised |= e.PropertyName == nameof(SshForwarding.LocalPort);
+            forwarding.DynamicLocalPort = false;
+            Assert.True(portRaised);
+
             // Window state is not part of the config.
             Assert.Equal(0, Changed(() => config.StatusText = "Ready"));
             Assert.Equal(0, Changed(() => config.RendezvousConnections[0].SshConnections[0].Forwardings[0].RemoteStatus = true));

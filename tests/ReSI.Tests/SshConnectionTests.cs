@@ -69,6 +69,7 @@ namespace ReSI.Tests
             var forwarding = Forwarding();
             var connection = _box.Connection(forwarding);
             _box.Answer("list xml", $@"<RESI API=""7.3""><FBZ ID=""7""><NAME>Plant North</NAME><REQUEST_ACCESS>granted</REQUEST_ACCESS>
+                <FORWARDING ID=""9""><NAME>No port</NAME></FORWARDING>
                 <FORWARDING ID=""1""><PORT>{_echo.Port}</PORT><OPEN>true</OPEN><NAME>Panel</NAME><FUSERDESC>HMI</FUSERDESC><ACCESS>vnc</ACCESS><SHARE>team</SHARE></FORWARDING>
                 </FBZ></RESI>");
 
@@ -142,6 +143,8 @@ namespace ReSI.Tests
             connection.StartBlocking(maintainer, connection.ParentConnection, "", true);
             connection.StopBlocking();
             Assert.Equal(2, asked);
+            SshConnection.KnownHostsFile.ParseKnownHostsFile();
+            Assert.Single(SshConnection.KnownHostsFile.KnownHostsEntries);
 
             File.WriteAllText(knownHosts, $"[127.0.0.1]:{_box.Port} {_box.HostKeyType} AAAAC3NzaC1lZDI1NTE5AAAAIOMqqnkVzrm0SdG6UOoqKLsabgH5C9okWi0dh2l9GKJl\n");
             SshConnection.KnownHostsFile = null;
