@@ -130,10 +130,10 @@ namespace ReSI.ViewModels
              if (!string.IsNullOrEmpty(entry.Who) && entry.Who.ToLower().Contains(Filter.ToLower())) { return true; }
              if (!string.IsNullOrEmpty(entry.Why) && entry.Why.ToLower().Contains(Filter.ToLower())) { return true; }
              // Times are compared using the current culture's default string format, so a filter
-             // like "10:3" matches times shown that way.
+             // like "10:3" matches times shown that way, in any case like the texts.
              if (entry.Duration != null && entry.Duration.Value.ToString().Contains(Filter.ToLower())) { return true; }
-             if (entry.StartTime != null && entry.StartTime.Value.ToString().Contains(Filter.ToLower())) { return true; }
-             if (entry.EndTime != null && entry.EndTime.Value.ToString().Contains(Filter.ToLower())) { return true; }          
+             if (entry.StartTime != null && entry.StartTime.Value.ToString().ToLower().Contains(Filter.ToLower())) { return true; }
+             if (entry.EndTime != null && entry.EndTime.Value.ToString().ToLower().Contains(Filter.ToLower())) { return true; }          
              return false;
          }
 

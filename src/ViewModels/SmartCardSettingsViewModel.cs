@@ -103,8 +103,15 @@ namespace ReSI.ViewModels
                             if (tokenInfo.TokenFlags.ProtectedAuthenticationPath)
                             {
                                 RaiseWaitForSmartCard(true);
-                                session.Login(Cku.User, null);
-                                RaiseWaitForSmartCardDone();
+                                try
+                                {
+                                    session.Login(Cku.User, null);
+                                }
+                                finally
+                                {
+                                    // A failed login on the reader ends the wait all the same.
+                                    RaiseWaitForSmartCardDone();
+                                }
                             }
                             else
                             {
@@ -205,6 +212,9 @@ namespace ReSI.ViewModels
                     }
                 }
             });
+            // A failed refresh (a wrong PIN, the library or the card) is shown, not lost in the
+            // task.
+            _refreshTask.ContinueWith(t => Logging.Error(t.Exception.GetBaseException(), true), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>

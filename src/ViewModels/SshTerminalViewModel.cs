@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -16,7 +17,9 @@ namespace ReSI.ViewModels
         private string _lines;
         private string _title;
         private ShellStream _shell;
-        private readonly byte[] _data = new byte[2048];
+        private const int Buffersize = 2048;
+        private readonly object _readLock = new object();
+        private Decoder _decoder;
         public SshConnection Connection { get; set; }
 
         public string Title
@@ -132,15 +135,15 @@ namespace ReSI.ViewModels
         }
 
         /// <summary>
-        /// Each DataReceived event starts one read into the shared 2048-byte buffer. Overlapping
-        /// events reuse that same buffer.
+        /// Each DataReceived event starts one read into a 2048-byte buffer of its own, so
+        /// overlapping events do not write into each other's data.
         /// </summary>
         private void StartAsyncRead(object sender, EventArgs e)
         {
             try
             {
-                var myAsyncInfo = new MyAsyncInfo(_data, _shell);
-                _shell.BeginRead(_data, 0, _data.Length, OnReadCompletion, myAsyncInfo);
+                var myAsyncInfo = new MyAsyncInfo(new byte[Buffersize], _shell);
+                _shell.BeginRead(myAsyncInfo.ByteArray, 0, myAsyncInfo.ByteArray.Length, OnReadCompletion, myAsyncInfo);
             }
             catch (Exception exception)
             {
@@ -155,12 +158,19 @@ namespace ReSI.ViewModels
                 var myAsyncInfo = (MyAsyncInfo) ar.AsyncState;
                 var count = myAsyncInfo.Stream.EndRead(ar);
 
-                // Decodes with the connection's encoding. A multibyte character split across two
-                // reads may decode wrongly.
-                var line = Connection.SshClient.ConnectionInfo.Encoding.GetString(myAsyncInfo.ByteArray, 0, count);
+                // Decodes with the connection's encoding, one read after the other, so a multibyte
+                // character split across two reads is kept whole.
+                lock (_readLock)
+                {
+                    _decoder ??= Connection.SshClient.ConnectionInfo.Encoding.GetDecoder();
+                    var chars = new char[_decoder.GetCharCount(myAsyncInfo.ByteArray, 0, count)];
+                    _decoder.GetChars(myAsyncInfo.ByteArray, 0, count, chars, 0);
+                    var line = new string(chars);
 
-                Application.Current.Dispatcher.Invoke(DispatcherPriority.Background,
-                    new Action(() => Lines += Regex.Replace(line, @"\x1B\[\d*;?\d+m", "")));
+                    // Control sequences (colours, cursor moves, erasing) are not shown.
+                    Application.Current.Dispatcher.Invoke(DispatcherPriority.Background,
+                        new Action(() => Lines += Regex.Replace(line, @"\x1B\[[0-?]*[ -/]*[@-~]", "")));
+                }
             }
             catch (Exception e)
             {

@@ -42,7 +42,7 @@ namespace ReSI.ViewModels
             }
             try {
                 Logging.Info("Update Server: {0}", GenuaSupportServer());
-                var wc = new WebClient();
+                using var wc = new WebClient();
                 var response = wc.DownloadString($"{GenuaSupportServer()}/genubox/resi/resi_version.txt");
                 // The version file must contain a plain version string such as "1.2.3". Anything
                 // else throws and is logged as no update.
@@ -118,10 +118,11 @@ namespace ReSI.ViewModels
 
             _updateTask = Task.Factory.StartNew(() =>
             {
+                string temp = null;
                 try
                 {
-                    var wc = new WebClient();
-                    var temp = Path.GetTempFileName();
+                    using var wc = new WebClient();
+                    temp = Path.GetTempFileName();
                     var exp = new Uri($"{GenuaSupportServer()}/genubox/resi/{RemoteVersion}/ReSI.exe");
                     Text = string.Format(Resources.Downloading, exp);
                     wc.DownloadFile(exp, temp);
@@ -170,6 +171,9 @@ namespace ReSI.ViewModels
                 catch (Exception e)
                 {
                     Logging.Error(e);
+                    // A download that failed or did not pass its checks is not kept, unless it is
+                    // all there is left after the running executable was moved aside.
+                    if (temp != null && File.Exists(temp) && File.Exists(Assembly.GetExecutingAssembly().Location)) File.Delete(temp);
                 }
                 finally
                 {
@@ -193,7 +197,7 @@ namespace ReSI.ViewModels
         /// </summary>
         private string GenuaSupportServer()
         {
-            var baseKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\genua\ReSI\");
+            using var baseKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\genua\ReSI\");
             if (baseKey == null)
             {
                 return Properties.Settings.Default.UpdateServerUrl;

@@ -91,6 +91,12 @@ namespace ReSI.Views
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
+            // Cancel is set before Close so OnClosing hands back no password.
+            if (DataContext is AskCredentialsViewModel viewmodel)
+            {
+                viewmodel.Cancel = true;
+            }
+
             DialogResult = false;
             Close();
         }

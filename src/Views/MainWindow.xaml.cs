@@ -184,7 +184,7 @@ namespace ReSI.Views
                     // The marker name follows readonlyUSB: ".usb_read_only" for the read-only
                     // choice and ".usb" otherwise. It is marked hidden and read-only.
                     var file = Path.Combine(exeFilePath, readonlyUSB ? ".usb_read_only" : ".usb");
-                    File.Create(file);
+                    File.Create(file).Dispose();
                     File.SetAttributes(file, File.GetAttributes(file) | FileAttributes.Hidden | FileAttributes.ReadOnly);
                 }
             }

@@ -51,15 +51,6 @@ namespace ReSI.Views
             var mandatorybound = false;
             try
             {
-                // Checkbox values reach the Role before any text is checked, so they stay applied
-                // even when validation keeps the dialog open.
-                foreach (var bindingExpression in _checkboxes.Select(textBox => textBox.GetBindingExpression(ToggleButton.IsCheckedProperty)))
-                {
-                    if (bindingExpression == null)
-                        return;
-                    bindingExpression.UpdateSource();
-                }
-
                 foreach (var textBox in _boxes)
                 {
                     var bindingExpression = textBox.GetBindingExpression(TextBox.TextProperty);
@@ -118,14 +109,23 @@ namespace ReSI.Views
 
                 // ReSharper disable once InvertIf
                 if (!mandatorybound)
-                    foreach (var bindingExpression in _boxes.Select(textBox => textBox.GetBindingExpression(TextBox.TextProperty)))
+                {
+                    // Checkbox and text sources are written only when every box passed validation,
+                    // so a failed save leaves the Role unchanged.
+                    foreach (var bindingExpression in _checkboxes.Select(textBox => textBox.GetBindingExpression(ToggleButton.IsCheckedProperty)))
                     {
-                        // Text sources are written only when every box passed validation, so a
-                        // failed save leaves the Role's text fields unchanged.
                         if (bindingExpression == null)
                             return;
                         bindingExpression.UpdateSource();
                     }
+
+                    foreach (var bindingExpression in _boxes.Select(textBox => textBox.GetBindingExpression(TextBox.TextProperty)))
+                    {
+                        if (bindingExpression == null)
+                            return;
+                        bindingExpression.UpdateSource();
+                    }
+                }
             }
             catch (Exception ex)
             {

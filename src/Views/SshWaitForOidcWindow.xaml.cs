@@ -42,15 +42,25 @@ namespace ReSI.Views
                 return;
             }
 
-            // The event may fire off the UI thread, so Close is marshalled through the dispatcher.
-            vm.SshConnection.WaitForOidcDone += (o, args) =>
-            {
-                Application.Current.Dispatcher.Invoke(this.Close);
-            };
+            vm.SshConnection.WaitForOidcDone += SshConnection_WaitForOidcDone;
+        }
+
+        /// <summary>
+        /// The event may fire off the UI thread, so Close is marshalled through the dispatcher.
+        /// </summary>
+        private void SshConnection_WaitForOidcDone(object sender, SshWaitForOidcEventArgs e)
+        {
+            Application.Current.Dispatcher.Invoke(this.Close);
         }
 
         private void SshWaitForOidcWindow_OnClosing(object sender, CancelEventArgs e)
         {
+            // A closed window no longer waits for the connection's later logins.
+            if (DataContext is SshWaitForOidcViewModel vm)
+            {
+                vm.SshConnection.WaitForOidcDone -= SshConnection_WaitForOidcDone;
+            }
+
             var dockingManager = UIHelper.FindChild<AvalonDock.DockingManager>(Application.Current.MainWindow, "DockingManager");
             if (dockingManager != null)
             {

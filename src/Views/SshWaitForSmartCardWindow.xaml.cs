@@ -50,28 +50,41 @@ namespace ReSI.Views
             if (vm.SmartCardSettingsViewModel != null)
             {
                 Logging.Debug("SshWaitForSmartCardWindow -> SmartCardSettingsViewModel");
-                vm.SmartCardSettingsViewModel.WaitForSmartCardDone += (o, args) =>
-                {
-                    Logging.Debug("WaitForSmartCard Done");
-                    // The done event may be raised on a worker thread, so Close is dispatched to
-                    // the UI thread.
-                    Application.Current.Dispatcher.Invoke(this.Close);
-                };
+                vm.SmartCardSettingsViewModel.WaitForSmartCardDone += WaitForSmartCardDone;
             }
             else
             {
                 Logging.Debug("SshWaitForSmartCardWindow -> SshConnection");
-                vm.SshConnection.WaitForSmartCardDone += (o, args) =>
-                {
-                    Logging.Debug("WaitForSmartCard Done");
-                    Application.Current.Dispatcher.Invoke(this.Close);
-                };
+                vm.SshConnection.WaitForSmartCardDone += WaitForSmartCardDone;
             }
+        }
+
+        /// <summary>
+        /// The done event may be raised on a worker thread, so Close is dispatched to the UI
+        /// thread.
+        /// </summary>
+        private void WaitForSmartCardDone(object sender, SshWaitForSmartcardEventArgs e)
+        {
+            Logging.Debug("WaitForSmartCard Done");
+            Application.Current.Dispatcher.Invoke(this.Close);
         }
 
         private void SshWaitForSmartCardWindow_OnClosing(object sender, CancelEventArgs e)
         {
             Logging.Debug("SshWaitForSmartCardWindow Closing...");
+            // A closed window no longer waits for the later done events of its source.
+            if (DataContext is SshWaitForSmartCardViewModel vm)
+            {
+                if (vm.SmartCardSettingsViewModel != null)
+                {
+                    vm.SmartCardSettingsViewModel.WaitForSmartCardDone -= WaitForSmartCardDone;
+                }
+                else
+                {
+                    vm.SshConnection.WaitForSmartCardDone -= WaitForSmartCardDone;
+                }
+            }
+
             var dockingManager = UIHelper.FindChild<AvalonDock.DockingManager>(Application.Current.MainWindow, "DockingManager");
             if (dockingManager != null)
             {

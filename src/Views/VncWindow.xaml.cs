@@ -26,9 +26,9 @@ namespace ReSI.Views
 
             try
             {
-                //  a existing forwarding which will stop on destroy (with remote port)
-                if (!viewmodel.SshForwarding.IsConnected &&
-                    viewmodel.SshForwarding.VncPort.HasValue)
+                // A forwarding with a VNC port of its own gets a tunnel to that port, connected or
+                // not, which stops on destroy; its remote port leads to another service.
+                if (viewmodel.SshForwarding.VncPort.HasValue)
                 {
                     // Runs synchronously on the UI thread, so UsedSshForwarding is set before the
                     // connection check below.
@@ -85,7 +85,7 @@ namespace ReSI.Views
                 {
                     // Scale only when the remote desktop is larger than the control in either
                     // dimension. For example, 1920x1080 shown in an 800x600 control is scaled.
-                    viewmodel.Scaled = (args.DesktopHeight < remoteDesktop.Height || args.DesktopWidth < remoteDesktop.Width);
+                    viewmodel.Scaled = (args.DesktopHeight > remoteDesktop.ActualHeight || args.DesktopWidth > remoteDesktop.ActualWidth);
                 };
 
                 viewmodel.RemoteDesktop = this.remoteDesktop;
