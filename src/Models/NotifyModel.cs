@@ -166,7 +166,7 @@ namespace ReSI.Models
                         evt.RemoveEventHandler(
                             item,
                             new ObjectChangedEventHandler(RaiseObjectChanged));
-                        if (_wiredItems.ContainsKey(sender)) _wiredItems[sender].Remove(item);
+                        if (_wiredItems.TryGetValue(sender, out var held)) held.Remove(item);
                     }
                     break;
                 // Replaced items are unwired as removed ones and their successors wired as added
@@ -176,7 +176,7 @@ namespace ReSI.Models
                     UpdateListEvents<T>(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, e.NewItems));
                     return;
                 case NotifyCollectionChangedAction.Reset:
-                    var left = _wiredItems.ContainsKey(sender) ? _wiredItems[sender].Except(((System.Collections.IEnumerable)sender).Cast<object>()).ToList() : new List<object>();
+                    var left = _wiredItems.TryGetValue(sender, out var wired) ? wired.Except(((System.Collections.IEnumerable)sender).Cast<object>()).ToList() : new List<object>();
                     UpdateListEvents<T>(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, left));
                     return;
                 // Move neither wires nor unwires items.
