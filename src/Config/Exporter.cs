@@ -42,49 +42,49 @@ internal class Exporter : IDisposable
 			return false;
 		}
 		XmlDocument xmlDocument = new XmlDocument();
-		XmlDeclaration newChild = xmlDocument.CreateXmlDeclaration("1.0", "UTF-8", null);
-		xmlDocument.AppendChild(newChild);
-		XmlElement xmlElement = xmlDocument.CreateElement("fbzconf");
-		xmlElement.SetAttribute("version", XmlConfigurator.LatestConfigVersion.ToString());
-		xmlDocument.AppendChild(xmlElement);
-		XmlElement xmlElement2 = xmlDocument.CreateElement("fuser");
-		xmlElement.AppendChild(xmlElement2);
-		XmlElement xmlElement3 = xmlDocument.CreateElement("name");
-		xmlElement3.InnerText = role.Name;
-		xmlElement2.AppendChild(xmlElement3);
-		XmlElement xmlElement4 = xmlDocument.CreateElement("loginname");
-		xmlElement4.InnerText = role.Loginname;
-		xmlElement2.AppendChild(xmlElement4);
+		XmlDeclaration declaration = xmlDocument.CreateXmlDeclaration("1.0", "UTF-8", null);
+		xmlDocument.AppendChild(declaration);
+		XmlElement rootElement = xmlDocument.CreateElement("fbzconf");
+		rootElement.SetAttribute("version", XmlConfigurator.LatestConfigVersion.ToString());
+		xmlDocument.AppendChild(rootElement);
+		XmlElement fuserElement = xmlDocument.CreateElement("fuser");
+		rootElement.AppendChild(fuserElement);
+		XmlElement nameElement = xmlDocument.CreateElement("name");
+		nameElement.InnerText = role.Name;
+		fuserElement.AppendChild(nameElement);
+		XmlElement loginnameElement = xmlDocument.CreateElement("loginname");
+		loginnameElement.InnerText = role.Loginname;
+		fuserElement.AppendChild(loginnameElement);
 		SshPrivateKey privateKey = role.PrivateKey;
 		// A key without clear text is left out instead of writing an empty or unencrypted value.
 		if (privateKey != null && !string.IsNullOrEmpty(privateKey.ClearKey))
 		{
-			XmlElement xmlElement5 = xmlDocument.CreateElement("sshkey");
-			xmlElement5.InnerText = ConfigCrypto.Encrypt(privateKey.ClearKey, _secret.Passphrase, XmlConfigurator.LatestConfigVersion);
-			xmlElement2.AppendChild(xmlElement5);
+			XmlElement sshkeyElement = xmlDocument.CreateElement("sshkey");
+			sshkeyElement.InnerText = ConfigCrypto.Encrypt(privateKey.ClearKey, _secret.Passphrase, XmlConfigurator.LatestConfigVersion);
+			fuserElement.AppendChild(sshkeyElement);
 		}
 		if (role.IsLdap)
 		{
-			XmlElement xmlElement6 = xmlDocument.CreateElement("ldap");
-			xmlElement6.InnerText = role.IsLdap.ToString();
-			xmlElement2.AppendChild(xmlElement6);
+			XmlElement ldapElement = xmlDocument.CreateElement("ldap");
+			ldapElement.InnerText = role.IsLdap.ToString();
+			fuserElement.AppendChild(ldapElement);
 		}
 		if (role.IsOidc)
 		{
-			XmlElement xmlElement7 = xmlDocument.CreateElement("oidcauthendpoint");
-			xmlElement7.InnerText = role.OidcAuthEndpoint;
-			xmlElement2.AppendChild(xmlElement7);
-			XmlElement xmlElement8 = xmlDocument.CreateElement("oidcclientid");
-			xmlElement8.InnerText = role.OidcClientId;
-			xmlElement2.AppendChild(xmlElement8);
+			XmlElement oidcAuthEndpointElement = xmlDocument.CreateElement("oidcauthendpoint");
+			oidcAuthEndpointElement.InnerText = role.OidcAuthEndpoint;
+			fuserElement.AppendChild(oidcAuthEndpointElement);
+			XmlElement oidcClientIdElement = xmlDocument.CreateElement("oidcclientid");
+			oidcClientIdElement.InnerText = role.OidcClientId;
+			fuserElement.AppendChild(oidcClientIdElement);
 		}
 		if (rendezvousConnection.Operator != null)
 		{
-			CreateOperatorPart(xmlElement, xmlDocument, rendezvousConnection);
+			CreateOperatorPart(rootElement, xmlDocument, rendezvousConnection);
 		}
 		else
 		{
-			CreateMaintainerPart(xmlElement, xmlDocument, rendezvousConnection);
+			CreateMaintainerPart(rootElement, xmlDocument, rendezvousConnection);
 		}
 		// The file is written only after the whole document is built, so a cancel or an exception
 		// earlier leaves no file behind.
@@ -94,163 +94,163 @@ internal class Exporter : IDisposable
 
 	private void CreateOperatorPart(XmlElement rootNode, XmlDocument doc, RendezvousConnection rendezvousConnection)
 	{
-		XmlElement xmlElement = doc.CreateElement("serviceboxes");
-		rootNode.AppendChild(xmlElement);
+		XmlElement serviceboxesElement = doc.CreateElement("serviceboxes");
+		rootNode.AppendChild(serviceboxesElement);
 		foreach (SshConnection sshConnection in rendezvousConnection.SshConnections)
 		{
-			XmlElement xmlElement2 = doc.CreateElement("servicebox");
-			xmlElement.AppendChild(xmlElement2);
-			XmlElement xmlElement3 = doc.CreateElement("name");
+			XmlElement serviceboxElement = doc.CreateElement("servicebox");
+			serviceboxesElement.AppendChild(serviceboxElement);
+			XmlElement nameElement = doc.CreateElement("name");
 			// Every service box takes the connection's name, not a per-host name.
-			xmlElement3.InnerText = rendezvousConnection.Name;
-			xmlElement2.AppendChild(xmlElement3);
-			XmlElement xmlElement4 = doc.CreateElement("addr");
-			xmlElement4.InnerText = sshConnection.Address;
-			xmlElement2.AppendChild(xmlElement4);
+			nameElement.InnerText = rendezvousConnection.Name;
+			serviceboxElement.AppendChild(nameElement);
+			XmlElement addrElement = doc.CreateElement("addr");
+			addrElement.InnerText = sshConnection.Address;
+			serviceboxElement.AppendChild(addrElement);
 			string hostKey = GetHostKey(sshConnection.Address, sshConnection.Port);
 			if (!string.IsNullOrEmpty(hostKey))
 			{
-				XmlElement xmlElement5 = doc.CreateElement("hostkey");
-				xmlElement5.InnerText = hostKey;
-				xmlElement2.AppendChild(xmlElement5);
+				XmlElement hostkeyElement = doc.CreateElement("hostkey");
+				hostkeyElement.InnerText = hostKey;
+				serviceboxElement.AppendChild(hostkeyElement);
 			}
 			// The port is written only when it differs from the default; a reader must assume the
 			// default when "sshport" is absent.
 			if (sshConnection.Port != SshConnection.DefaultPort)
 			{
-				XmlElement xmlElement6 = doc.CreateElement("sshport");
-				xmlElement6.InnerText = sshConnection.Port.ToString(CultureInfo.InvariantCulture);
-				xmlElement2.AppendChild(xmlElement6);
+				XmlElement sshportElement = doc.CreateElement("sshport");
+				sshportElement.InnerText = sshConnection.Port.ToString(CultureInfo.InvariantCulture);
+				serviceboxElement.AppendChild(sshportElement);
 			}
 		}
 	}
 
 	private void CreateMaintainerPart(XmlElement rootNode, XmlDocument doc, RendezvousConnection rendezvousConnection)
 	{
-		XmlElement xmlElement = doc.CreateElement("fbzs");
-		rootNode.AppendChild(xmlElement);
-		XmlElement xmlElement2 = doc.CreateElement("fbz");
-		xmlElement2.SetAttribute("id", rendezvousConnection.CenterID);
-		xmlElement.AppendChild(xmlElement2);
-		XmlElement xmlElement3 = doc.CreateElement("name");
-		xmlElement3.InnerText = rendezvousConnection.Name;
-		xmlElement2.AppendChild(xmlElement3);
-		List<Command> list = new List<Command>();
+		XmlElement fbzsElement = doc.CreateElement("fbzs");
+		rootNode.AppendChild(fbzsElement);
+		XmlElement fbzElement = doc.CreateElement("fbz");
+		fbzElement.SetAttribute("id", rendezvousConnection.CenterID);
+		fbzsElement.AppendChild(fbzElement);
+		XmlElement nameElement = doc.CreateElement("name");
+		nameElement.InnerText = rendezvousConnection.Name;
+		fbzElement.AppendChild(nameElement);
+		List<Command> commands = new List<Command>();
 		// Set when any connection that has forwardings disables shell parsing; it is written once
 		// for the whole "fbz" element, not per forwarding.
-		bool flag = false;
+		bool noShellParsing = false;
 		foreach (SshConnection sshConnection in rendezvousConnection.SshConnections)
 		{
-			List<string> list2 = new List<string>();
+			List<string> writtenCenterIds = new List<string>();
 			foreach (SshForwarding sshForwarding in sshConnection.Forwardings)
 			{
 				// Only the first forwarding per CenterID within one connection gets a "forwarding"
 				// element; later ones with the same id are skipped. The set is reset for each
 				// connection, so the same id on two connections is written twice.
-				if (list2.Contains(sshForwarding.CenterID))
+				if (writtenCenterIds.Contains(sshForwarding.CenterID))
 				{
 					continue;
 				}
-				XmlElement xmlElement4 = doc.CreateElement("forwarding");
-				xmlElement4.SetAttribute("id", sshForwarding.CenterID);
-				xmlElement2.AppendChild(xmlElement4);
-				XmlElement xmlElement5 = doc.CreateElement("port");
-				xmlElement5.InnerText = sshForwarding.RemotePort.ToString(CultureInfo.InvariantCulture);
-				xmlElement4.AppendChild(xmlElement5);
-				XmlElement xmlElement6 = doc.CreateElement("addr");
-				xmlElement6.InnerText = sshConnection.Address;
-				xmlElement4.AppendChild(xmlElement6);
-				XmlElement xmlElement7 = doc.CreateElement("name");
+				XmlElement forwardingElement = doc.CreateElement("forwarding");
+				forwardingElement.SetAttribute("id", sshForwarding.CenterID);
+				fbzElement.AppendChild(forwardingElement);
+				XmlElement portElement = doc.CreateElement("port");
+				portElement.InnerText = sshForwarding.RemotePort.ToString(CultureInfo.InvariantCulture);
+				forwardingElement.AppendChild(portElement);
+				XmlElement addrElement = doc.CreateElement("addr");
+				addrElement.InnerText = sshConnection.Address;
+				forwardingElement.AppendChild(addrElement);
+				XmlElement forwardingNameElement = doc.CreateElement("name");
 				// Name and description go into CDATA so free text need not be escaped as markup. A
 				// SOCKS forwarding is named after its port on import, so the name it was expanded
 				// from is written.
 				string portSuffix = " - " + sshForwarding.TargetPort.ToString(CultureInfo.InvariantCulture);
-				xmlElement7.AppendChild(doc.CreateCDataSection(sshForwarding.IsSocks && sshForwarding.FuserName.EndsWith(portSuffix) ? sshForwarding.FuserName.Substring(0, sshForwarding.FuserName.Length - portSuffix.Length) : sshForwarding.FuserName));
-				xmlElement4.AppendChild(xmlElement7);
-				XmlElement xmlElement8 = doc.CreateElement("fuserdesc");
-				xmlElement8.AppendChild(doc.CreateCDataSection(sshForwarding.FuserDescription));
-				xmlElement4.AppendChild(xmlElement8);
+				forwardingNameElement.AppendChild(doc.CreateCDataSection(sshForwarding.IsSocks && sshForwarding.FuserName.EndsWith(portSuffix) ? sshForwarding.FuserName.Substring(0, sshForwarding.FuserName.Length - portSuffix.Length) : sshForwarding.FuserName));
+				forwardingElement.AppendChild(forwardingNameElement);
+				XmlElement fuserdescElement = doc.CreateElement("fuserdesc");
+				fuserdescElement.AppendChild(doc.CreateCDataSection(sshForwarding.FuserDescription));
+				forwardingElement.AppendChild(fuserdescElement);
 				string hostKey = GetHostKey(sshConnection.Address, sshConnection.Port);
 				if (!string.IsNullOrEmpty(hostKey))
 				{
-					XmlElement xmlElement9 = doc.CreateElement("hostkey");
-					xmlElement9.InnerText = hostKey;
-					xmlElement4.AppendChild(xmlElement9);
+					XmlElement hostkeyElement = doc.CreateElement("hostkey");
+					hostkeyElement.InnerText = hostKey;
+					forwardingElement.AppendChild(hostkeyElement);
 				}
 				// "remoteaddr" is written only when it differs from the default bind address, so a
 				// reader must fall back to the default.
 				if (sshForwarding.RemoteBound != SshConnection.DefaultRemoteBound)
 				{
-					XmlElement xmlElement10 = doc.CreateElement("remoteaddr");
-					xmlElement10.InnerText = sshForwarding.RemoteBound;
-					xmlElement4.AppendChild(xmlElement10);
+					XmlElement remoteaddrElement = doc.CreateElement("remoteaddr");
+					remoteaddrElement.InnerText = sshForwarding.RemoteBound;
+					forwardingElement.AppendChild(remoteaddrElement);
 				}
 				if (sshForwarding.Command != null)
 				{
-					XmlElement xmlElement11 = doc.CreateElement("command");
-					xmlElement11.InnerText = sshForwarding.Command.Name;
-					xmlElement4.AppendChild(xmlElement11);
+					XmlElement commandElement = doc.CreateElement("command");
+					commandElement.InnerText = sshForwarding.Command.Name;
+					forwardingElement.AppendChild(commandElement);
 					if (sshForwarding.AutostartCommand)
 					{
-						XmlElement xmlElement12 = doc.CreateElement("autostartcommand");
-						xmlElement12.InnerText = "true";
-						xmlElement4.AppendChild(xmlElement12);
+						XmlElement autostartcommandElement = doc.CreateElement("autostartcommand");
+						autostartcommandElement.InnerText = "true";
+						forwardingElement.AppendChild(autostartcommandElement);
 					}
 					// Commands are collected across all forwardings and written once each in the
 					// "commands" block, which forwardings reference by name.
-					list.Add(sshForwarding.Command);
+					commands.Add(sshForwarding.Command);
 				}
 				if (sshConnection.NoShellParsing)
 				{
-					flag = true;
+					noShellParsing = true;
 				}
 				if (sshConnection.Port != SshConnection.DefaultPort)
 				{
-					XmlElement xmlElement13 = doc.CreateElement("sshport");
-					xmlElement13.InnerText = sshConnection.Port.ToString(CultureInfo.InvariantCulture);
-					xmlElement4.AppendChild(xmlElement13);
+					XmlElement sshportElement = doc.CreateElement("sshport");
+					sshportElement.InnerText = sshConnection.Port.ToString(CultureInfo.InvariantCulture);
+					forwardingElement.AppendChild(sshportElement);
 				}
 				if (sshConnection.IsCluster)
 				{
-					XmlElement xmlElement14 = doc.CreateElement("sshconnections");
-					xmlElement4.AppendChild(xmlElement14);
-					foreach (SshConnectionHost serializableSshConnectionHost in sshConnection.SerializableSshConnectionHosts)
+					XmlElement sshconnectionsElement = doc.CreateElement("sshconnections");
+					forwardingElement.AppendChild(sshconnectionsElement);
+					foreach (SshConnectionHost host in sshConnection.SerializableSshConnectionHosts)
 					{
-						XmlElement xmlElement15 = doc.CreateElement("sshconnection");
-						xmlElement15.SetAttribute("id", serializableSshConnectionHost.CenterID);
-						xmlElement14.AppendChild(xmlElement15);
-						XmlElement xmlElement16 = doc.CreateElement("addr");
-						xmlElement16.InnerText = serializableSshConnectionHost.Address;
-						xmlElement15.AppendChild(xmlElement16);
-						if (serializableSshConnectionHost.Port != SshConnection.DefaultPort)
+						XmlElement sshconnectionElement = doc.CreateElement("sshconnection");
+						sshconnectionElement.SetAttribute("id", host.CenterID);
+						sshconnectionsElement.AppendChild(sshconnectionElement);
+						XmlElement hostAddrElement = doc.CreateElement("addr");
+						hostAddrElement.InnerText = host.Address;
+						sshconnectionElement.AppendChild(hostAddrElement);
+						if (host.Port != SshConnection.DefaultPort)
 						{
-							XmlElement xmlElement17 = doc.CreateElement("sshport");
-							xmlElement17.InnerText = serializableSshConnectionHost.Port.ToString(CultureInfo.InvariantCulture);
-							xmlElement15.AppendChild(xmlElement17);
+							XmlElement sshportElement = doc.CreateElement("sshport");
+							sshportElement.InnerText = host.Port.ToString(CultureInfo.InvariantCulture);
+							sshconnectionElement.AppendChild(sshportElement);
 						}
-						hostKey = GetHostKey(serializableSshConnectionHost.Address, serializableSshConnectionHost.Port);
+						hostKey = GetHostKey(host.Address, host.Port);
 						if (!string.IsNullOrEmpty(hostKey))
 						{
-							XmlElement xmlElement18 = doc.CreateElement("hostkey");
-							xmlElement18.InnerText = hostKey;
-							xmlElement15.AppendChild(xmlElement18);
+							XmlElement hostkeyElement = doc.CreateElement("hostkey");
+							hostkeyElement.InnerText = hostKey;
+							sshconnectionElement.AppendChild(hostkeyElement);
 						}
 					}
 				}
 				if (sshForwarding.IsS7)
 				{
-					XmlElement xmlElement19 = doc.CreateElement("s7addr");
-					xmlElement19.InnerText = sshForwarding.LocalBound;
-					xmlElement4.AppendChild(xmlElement19);
-					XmlElement xmlElement20 = doc.CreateElement("s7port");
-					xmlElement20.InnerText = sshForwarding.LocalPort.ToString(CultureInfo.InvariantCulture);
-					xmlElement4.AppendChild(xmlElement20);
+					XmlElement s7addrElement = doc.CreateElement("s7addr");
+					s7addrElement.InnerText = sshForwarding.LocalBound;
+					forwardingElement.AppendChild(s7addrElement);
+					XmlElement s7portElement = doc.CreateElement("s7port");
+					s7portElement.InnerText = sshForwarding.LocalPort.ToString(CultureInfo.InvariantCulture);
+					forwardingElement.AppendChild(s7portElement);
 				}
 				if (!string.IsNullOrEmpty(sshForwarding.TargetAddr))
 				{
-					XmlElement xmlElement21 = doc.CreateElement("targetaddr");
-					xmlElement21.InnerText = sshForwarding.TargetAddr;
-					xmlElement4.AppendChild(xmlElement21);
+					XmlElement targetaddrElement = doc.CreateElement("targetaddr");
+					targetaddrElement.InnerText = sshForwarding.TargetAddr;
+					forwardingElement.AppendChild(targetaddrElement);
 				}
 				if (sshForwarding.IsSocks)
 				{
@@ -258,42 +258,42 @@ internal class Exporter : IDisposable
 					// same CenterID contributes one "dynamic" element, so a box with two SOCKS
 					// ports gets two; the duplicate check above keeps them from being written
 					// again.
-					foreach (SshForwarding item in sshConnection.Forwardings.Where((SshForwarding fw) => fw.CenterID == sshForwarding.CenterID && fw.IsSocks))
+					foreach (SshForwarding socksForwarding in sshConnection.Forwardings.Where(fw => fw.CenterID == sshForwarding.CenterID && fw.IsSocks))
 					{
-						XmlElement xmlElement22 = doc.CreateElement("dynamic");
-						xmlElement22.InnerText = item.TargetPort.ToString(CultureInfo.InvariantCulture);
-						xmlElement4.AppendChild(xmlElement22);
+						XmlElement dynamicElement = doc.CreateElement("dynamic");
+						dynamicElement.InnerText = socksForwarding.TargetPort.ToString(CultureInfo.InvariantCulture);
+						forwardingElement.AppendChild(dynamicElement);
 					}
 				}
-				list2.Add(sshForwarding.CenterID);
+				writtenCenterIds.Add(sshForwarding.CenterID);
 			}
 		}
-		if (flag)
+		if (noShellParsing)
 		{
-			XmlElement xmlElement23 = doc.CreateElement("noshellparsing");
-			xmlElement23.InnerText = "true";
-			xmlElement2.AppendChild(xmlElement23);
+			XmlElement noshellparsingElement = doc.CreateElement("noshellparsing");
+			noshellparsingElement.InnerText = "true";
+			fbzElement.AppendChild(noshellparsingElement);
 		}
-		if (list.Any())
+		if (commands.Any())
 		{
-			XmlElement xmlElement24 = doc.CreateElement("commands");
+			XmlElement commandsElement = doc.CreateElement("commands");
 			// Distinct relies on Command equality, so two instances with the same name can both be
 			// written unless Command defines equality by value.
-			foreach (Command item2 in list.Distinct())
+			foreach (Command command in commands.Distinct())
 			{
-				XmlElement xmlElement25 = doc.CreateElement("command");
-				xmlElement25.SetAttribute("id", item2.Name);
-				XmlElement xmlElement26 = doc.CreateElement("filename");
-				xmlElement26.InnerText = item2.FileName;
-				xmlElement25.AppendChild(xmlElement26);
-				XmlElement xmlElement27 = doc.CreateElement("arguments");
-				xmlElement27.InnerText = item2.Arguments;
-				xmlElement25.AppendChild(xmlElement27);
-				xmlElement24.AppendChild(xmlElement25);
+				XmlElement commandElement = doc.CreateElement("command");
+				commandElement.SetAttribute("id", command.Name);
+				XmlElement filenameElement = doc.CreateElement("filename");
+				filenameElement.InnerText = command.FileName;
+				commandElement.AppendChild(filenameElement);
+				XmlElement argumentsElement = doc.CreateElement("arguments");
+				argumentsElement.InnerText = command.Arguments;
+				commandElement.AppendChild(argumentsElement);
+				commandsElement.AppendChild(commandElement);
 			}
 			// The "commands" block hangs off the root, not off "fbz", and is appended only when at
 			// least one forwarding has a command.
-			rootNode.AppendChild(xmlElement24);
+			rootNode.AppendChild(commandsElement);
 		}
 	}
 
@@ -306,23 +306,23 @@ internal class Exporter : IDisposable
 		}
 		// The first entry whose host list contains the name wins; further entries for the same
 		// host are ignored.
-		SshKnownHostsFileEntry sshKnownHostsFileEntry = _knownHostsFile.KnownHostsEntries.FirstOrDefault((SshKnownHostsFileEntry k) => k.Hostnames.Contains(hostname));
-		if (sshKnownHostsFileEntry == null)
+		SshKnownHostsFileEntry entry = _knownHostsFile.KnownHostsEntries.FirstOrDefault(k => k.Hostnames.Contains(hostname));
+		if (entry == null)
 		{
 			// An empty string means no known key, and callers then omit the "hostkey" element.
 			return "";
 		}
 		// Host keys are written as "keytype key" and encrypted with the same passphrase and config
 		// version as the SSH key, so one passphrase unlocks the whole file.
-		return ConfigCrypto.Encrypt($"{sshKnownHostsFileEntry.KeyType} {sshKnownHostsFileEntry.Key}", _secret.Passphrase, XmlConfigurator.LatestConfigVersion);
+		return ConfigCrypto.Encrypt($"{entry.KeyType} {entry.Key}", _secret.Passphrase, XmlConfigurator.LatestConfigVersion);
 	}
 
 	private PasswordNeededEventArgs RaisePasswordNeeded()
 	{
 		PasswordNeededEventArgs e = new PasswordNeededEventArgs();
-		if (this.PasswordNeeded != null)
+		if (PasswordNeeded != null)
 		{
-			this.PasswordNeeded(this, e);
+			PasswordNeeded(this, e);
 		}
 		return e;
 	}
