@@ -115,7 +115,7 @@ namespace ReSI
                 try {
                     ConsoleManager.Show();
 
-                    if (!Devcon.IsAdministrationRules())
+                    if (!Devcon.IsAdministrator())
                         throw new Exception("Unable to install driver without admin privileges.");
 
                     var loopback = SshMappingInterface.GetLoopbackInterface();
@@ -539,20 +539,19 @@ namespace ReSI
             }
 
             var newestFolder = Path.Combine(newFolder, NewestDirectory(newFolder, "resi.exe_url_"));
-            var version = Path.Combine(Path.Combine(newestFolder, NewestDirectory(newestFolder, null)), "user.config");
+            var newestUserConfig = Path.Combine(Path.Combine(newestFolder, NewestDirectory(newestFolder, null)), "user.config");
 
-            if (!File.Exists(version)) {
+            if (!File.Exists(newestUserConfig)) {
                 return false;
             }
 
-            Logging.Info("Copying newest conf '{0}' to '{1}'", version, config.FilePath);
+            Logging.Info("Copying newest conf '{0}' to '{1}'", newestUserConfig, config.FilePath);
 
-            var dir1 = Path.GetDirectoryName(config.FilePath);
-            if (!Directory.Exists(dir1)) {
-                Directory.CreateDirectory(dir1);
+            if (!Directory.Exists(dir)) {
+                Directory.CreateDirectory(dir);
             }
 
-            File.Copy(version, config.FilePath, true);
+            File.Copy(newestUserConfig, config.FilePath, true);
             return true;
         }
 

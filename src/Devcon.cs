@@ -16,7 +16,7 @@ namespace ReSI
         private const int DifRegisterDevice = 0x19;
         private const int InstallFlagForce = 0x1;
 
-        public static bool IsAdministrationRules()
+        public static bool IsAdministrator()
         {
             using (var identity = WindowsIdentity.GetCurrent())
             {

@@ -89,16 +89,16 @@ namespace ReSI.Config
                 return;
             }
 
-            var enumerable = xdoc.Root.Descendants("fuser");
+            var fusers = xdoc.Root.Descendants("fuser");
             // Exactly one fuser element is required, because every operator and rendezvous
             // connection below is tied to that single account.
-            if (!enumerable.Any() || enumerable.Count() > 1)
+            if (!fusers.Any() || fusers.Count() > 1)
             {
                 Logging.Error(Resources.TooManyFuser);
                 return;
             }
 
-            foreach (XElement xelm in enumerable)
+            foreach (XElement xelm in fusers)
             {
                 XElement xname = xelm.Element("name");
                 XElement xloginname = xelm.Element("loginname");

@@ -1,4 +1,3 @@
-#nullable disable
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -82,7 +81,7 @@ namespace ReSI.Configurators
             {
                 // Passing false truncates the file, so a save that fails mid-way leaves a partial
                 // file behind.
-                using (var streamReader = new StreamWriter(
+                using (var streamWriter = new StreamWriter(
                            fileName,
                            false
                        ))
@@ -90,7 +89,7 @@ namespace ReSI.Configurators
                     var xmlSerializer = new XmlSerializer(
                         model.GetType()
                     );
-                    xmlSerializer.Serialize(streamReader, model);
+                    xmlSerializer.Serialize(streamWriter, model);
                 }
             }
             finally
@@ -171,13 +170,13 @@ namespace ReSI.Configurators
             if (AppEnvironment.IsReadOnly())
                 return false;
 
-            var currentConfig = SavedConfig();
+            var savedConfig = SavedConfig();
 
-            var currentMemConfig = CurrentConfig(model);
+            var currentConfig = CurrentConfig(model);
 
             // DeepEquals is strict: a change in whitespace, attribute order or declaration counts
             // as dirty even if the values match.
-            var dirty = !XNode.DeepEquals(currentConfig, currentMemConfig);
+            var dirty = !XNode.DeepEquals(savedConfig, currentConfig);
             Logging.Debug("IsConfigDirty?: " + dirty, new object[] { });
             return dirty;
         }

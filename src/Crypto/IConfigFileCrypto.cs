@@ -1,4 +1,3 @@
-#nullable disable
 using System.Security;
 
 namespace ReSI.Crypto
