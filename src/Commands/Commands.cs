@@ -1,4 +1,3 @@
-#nullable disable
 using System.Windows.Input;
 using ReSI.ViewModels;
 using ReSI_Resources.Properties;
@@ -19,7 +18,7 @@ namespace ReSI.Commands
 
         private static readonly RoutedCommand startTerminalCommand = new("StartTerminal", typeof(Commands));
 
-        private static readonly RoutedCommand toogleDetailsCommand = new("ToogleDetails", typeof(Commands));
+        private static readonly RoutedCommand toggleDetailsCommand = new("ToggleDetails", typeof(Commands));
 
         public static RoutedCommand ImportCommand => importCommand;
 
@@ -29,7 +28,7 @@ namespace ReSI.Commands
 
         public static RoutedCommand StartTerminalCommand => startTerminalCommand;
 
-        public static RoutedCommand ToogleDetailsCommand => toogleDetailsCommand;
+        public static RoutedCommand ToggleDetailsCommand => toggleDetailsCommand;
 
         /// <summary>
         /// Registers empty bindings on this class once, when it is first touched, so every command
@@ -37,20 +36,11 @@ namespace ReSI.Commands
         /// </summary>
         static Commands()
         {
-            var importCommandBind = new CommandBinding(importCommand);
-            CommandManager.RegisterClassCommandBinding(typeof(Commands), importCommandBind);
-
-            var exitCommandBind = new CommandBinding(exitCommand);
-            CommandManager.RegisterClassCommandBinding(typeof(Commands), exitCommandBind);
-
-            var removePwCommandBind = new CommandBinding(removePwCommand);
-            CommandManager.RegisterClassCommandBinding(typeof(Commands), removePwCommandBind);
-
-            var startTerminalCommandBind = new CommandBinding(startTerminalCommand);
-            CommandManager.RegisterClassCommandBinding(typeof(Commands), startTerminalCommandBind);
-
-            var toogleDetailsCommandBind = new CommandBinding(toogleDetailsCommand);
-            CommandManager.RegisterClassCommandBinding(typeof(Commands), toogleDetailsCommandBind);
+            CommandManager.RegisterClassCommandBinding(typeof(Commands), new CommandBinding(importCommand));
+            CommandManager.RegisterClassCommandBinding(typeof(Commands), new CommandBinding(exitCommand));
+            CommandManager.RegisterClassCommandBinding(typeof(Commands), new CommandBinding(removePwCommand));
+            CommandManager.RegisterClassCommandBinding(typeof(Commands), new CommandBinding(startTerminalCommand));
+            CommandManager.RegisterClassCommandBinding(typeof(Commands), new CommandBinding(toggleDetailsCommand));
         }
     }
 }

@@ -2026,7 +2026,7 @@ namespace ReSI.Views
             return builder.ToString();
         }
 
-        private void ToogleDetails_OnExecuted(object sender, ExecutedRoutedEventArgs e)
+        private void ToggleDetails_OnExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             var viewmodel = DataContext as MainWindowViewModel;
             if (viewmodel == null)
