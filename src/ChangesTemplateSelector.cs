@@ -34,34 +34,34 @@ namespace ReSI {
             var changeitem = (System.Collections.Generic.KeyValuePair<object, SshChangeAction>)item;
 
             {
-                var x = changeitem.Key as RendezvousConnection;
-                if (x != null) return RendezvousConnectionItemTemplate;
+                var rendezvousConnection = changeitem.Key as RendezvousConnection;
+                if (rendezvousConnection != null) return RendezvousConnectionItemTemplate;
             }
 
             // check if object is array
             {
                 // Array keys are matched by element types, either RendezvousConnection with
-                // Maintainer or RendezvousConnection with SshConnection. x[1] is read before the
+                // Maintainer or RendezvousConnection with SshConnection. path[1] is read before the
                 // length is checked, so arrays need at least two elements.
-                var x = changeitem.Key as object[];
-                if (x != null) {
-                    int length = x.Count();
+                var path = changeitem.Key as object[];
+                if (path != null) {
+                    int length = path.Count();
                     
                     {
-                        var o = x[0] as RendezvousConnection;
-                        if (o != null) {
+                        var rendezvousConnection = path[0] as RendezvousConnection;
+                        if (rendezvousConnection != null) {
                             {
-                                var y = x[1] as Maintainer;
-                                if (y != null) return RendezvousConnectionMaintainerItemTemplate;
+                                var maintainer = path[1] as Maintainer;
+                                if (maintainer != null) return RendezvousConnectionMaintainerItemTemplate;
                             }
                             {
-                                var y = x[1] as SshConnection;
-                                if (y != null) {
+                                var sshConnection = path[1] as SshConnection;
+                                if (sshConnection != null) {
                                     // Two elements mean a connection change; three with a trailing
                                     // SshForwarding mean a forwarding change. Other lengths fall
                                     // through to base.
                                     if (length == 2) return SshConnectionItemTemplate;
-                                    if (length == 3 && x[2] as SshForwarding != null) return SshForwardingItemTemplate;
+                                    if (length == 3 && path[2] is SshForwarding) return SshForwardingItemTemplate;
                                     Logging.Debug("ChangesTemplateSelector: Strange object Array (Size: {0})", length);
                                 }
                             }

@@ -28,8 +28,8 @@ namespace ReSI {
             // Parsing ToString lets both LayoutStyle values and their names as strings select a
             // template. Unparseable text and null get ListTemplate. Numeric text parses even for
             // undefined values and reaches default, which defers to base.
-            if (Enum.TryParse(item.ToString(), out LayoutStyle lay)) {
-                switch (lay) {
+            if (Enum.TryParse(item.ToString(), out LayoutStyle layout)) {
+                switch (layout) {
                     case LayoutStyle.List:
                         return ListTemplate;
                     case LayoutStyle.IconList:
