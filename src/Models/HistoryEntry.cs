@@ -36,8 +36,7 @@ namespace ReSI.Models
             {
                 if (EndTime.HasValue && StartTime.HasValue)
                 {
-                    DateTime endTime = EndTime.Value;
-                    return (endTime.Subtract(StartTime.Value));
+                    return EndTime.Value.Subtract(StartTime.Value);
                 }
                 return null;
             }
