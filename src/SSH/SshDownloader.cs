@@ -189,9 +189,9 @@ namespace ReSI.SSH
                 Logging.Debug(ex);
                 RaiseCompleted(new DownloadEventArgs(0));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                RaiseExceptionOccured(ex2);
+                RaiseExceptionOccured(ex);
                 RaiseCompleted(new DownloadEventArgs(1));
             }
         }
@@ -231,9 +231,9 @@ namespace ReSI.SSH
                 Logging.Debug(ex);
                 RaiseCompleted(new DownloadEventArgs(0));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                RaiseExceptionOccured(ex2);
+                RaiseExceptionOccured(ex);
                 RaiseCompleted(new DownloadEventArgs(1));
             }
         }
@@ -338,9 +338,9 @@ namespace ReSI.SSH
                 // raised.
                 if (!(ar.AsyncState is AsyncStatus status))
                 {
-                    var exception2 = new SshException("Async status is null");
-                    RaiseExceptionOccured(exception2);
-                    RaiseCompleted(new DownloadEventArgs(exception2, 1));
+                    var exception = new SshException("Async status is null");
+                    RaiseExceptionOccured(exception);
+                    RaiseCompleted(new DownloadEventArgs(exception, 1));
                     return;
                 }
 
@@ -357,30 +357,29 @@ namespace ReSI.SSH
                 if (!CheckTimeOut())
                 {
                     CleanUp(status);
-                    var exception3 = new SshException("TimedOut");
-                    RaiseExceptionOccured(exception3);
-                    RaiseCompleted(new DownloadEventArgs(exception3, 1));
+                    var exception = new SshException("TimedOut");
+                    RaiseExceptionOccured(exception);
+                    RaiseCompleted(new DownloadEventArgs(exception, 1));
                     return;
                 }
 
-                int num;
-                num = status.Stream.EndRead(ar);
-                if (num != 0)
+                int read = status.Stream.EndRead(ar);
+                if (read != 0)
                 {
                     lock (_lockObject)
                     {
-                        _totalreadbytes += (ulong)num;
-                        _currentreadbytes += num;
+                        _totalreadbytes += (ulong)read;
+                        _currentreadbytes += read;
                     }
 
                     // BinaryWriter.Write(byte[]) writes the whole array. Copying to an
                     // exact-length array keeps stale buffer bytes from past the read count out of
                     // the output.
-                    byte[] array = new byte[num];
-                    Array.Copy(status.ByteArray, array, num);
+                    byte[] data = new byte[read];
+                    Array.Copy(status.ByteArray, data, read);
                     if (status.Writer != null)
                     {
-                        status.Writer.Write(array);
+                        status.Writer.Write(data);
                         status.Writer.Flush();
                     }
 
@@ -391,8 +390,8 @@ namespace ReSI.SSH
 
                     if (status.StringWriter != null)
                     {
-                        var chars = new char[_decoder.GetCharCount(array, 0, num)];
-                        _decoder.GetChars(array, 0, num, chars, 0);
+                        var chars = new char[_decoder.GetCharCount(data, 0, read)];
+                        _decoder.GetChars(data, 0, read, chars, 0);
                         status.StringWriter.Write(chars);
                         status.StringWriter.Flush();
                     }
@@ -401,8 +400,7 @@ namespace ReSI.SSH
                 Array.Clear(status.ByteArray, 0, status.ByteArray.Length);
                 // Completes only when the command has finished and nothing is left buffered, so
                 // trailing output is still read; a cancelled run ends in the cancel branch below.
-                // The body always returns, so it runs at most once.
-                while ((status.CommandAsyncResult.IsCompleted && status.Stream.Length == 0))
+                if (status.CommandAsyncResult.IsCompleted && status.Stream.Length == 0)
                 {
                     Logging.Debug(string.Format("Completed '{0}' (Cancel: {1}) (ExitCode: {2}): StdOut: '{3}' StdErr: '{4}'",
                         status.Command.CommandText, _canceltoken, status.Command.ExitStatus, status.Command.Result,
@@ -438,9 +436,9 @@ namespace ReSI.SSH
                     if (!CheckTimeOut())
                     {
                         CleanUp(status);
-                        var exception4 = new SshException("TimedOut");
-                        RaiseExceptionOccured(exception4);
-                        RaiseCompleted(new DownloadEventArgs(exception4, 1));
+                        var exception = new SshException("TimedOut");
+                        RaiseExceptionOccured(exception);
+                        RaiseCompleted(new DownloadEventArgs(exception, 1));
                         return;
                     }
 
@@ -465,10 +463,10 @@ namespace ReSI.SSH
                 CleanUpAfterError(ar);
                 RaiseCompleted(new DownloadEventArgs(0));
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 CleanUpAfterError(ar);
-                RaiseExceptionOccured(ex2);
+                RaiseExceptionOccured(ex);
                 RaiseCompleted(new DownloadEventArgs(1));
             }
         }

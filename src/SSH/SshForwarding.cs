@@ -583,10 +583,10 @@ namespace ReSI.SSH
                     if (sshConnection == null)
                         sshConnection = vm.RendezvousConnections.SelectMany(rendezvousConnection => rendezvousConnection.SshConnections).FirstOrDefault(s => s.Forwardings.Any(h => h == this));
 
-                    // Operators on API version 3 or higher connect to the VNC operator bound,
+                    // Operators on API version 5.4 or higher connect to the VNC operator bound,
                     // everyone else to the default remote bound. This overwrites RemoteBound on
                     // this instance.
-                    RemoteBound = (isOperator && (int)sshConnection.ApiVersion >= 3 ? SshConnection.DefaultVncOperatorBound : SshConnection.DefaultRemoteBound);
+                    RemoteBound = (isOperator && sshConnection.ApiVersion >= ApiVersion.Version54 ? SshConnection.DefaultVncOperatorBound : SshConnection.DefaultRemoteBound);
 
                     if (!AskRecordingApproval(isOperator, sshConnection))
                     {
@@ -814,7 +814,7 @@ namespace ReSI.SSH
             var fw = new SshForwarding()
             {
                 RemotePort = uint.Parse(remote_port.Value),
-                RemoteBound = "127.0.0.1",
+                RemoteBound = SshConnection.DefaultRemoteBound,
                 CenterID = centerid.Value
             };
 
@@ -885,7 +885,7 @@ namespace ReSI.SSH
 
         /// <summary>
         /// Returns whether the user allows recording for this forwarding, asking only when there is
-        /// no valid remembered approval. With API version 10 or higher it makes three blocking
+        /// no valid remembered approval. With API version 7.3 or higher it makes three blocking
         /// downloads first, so it must not run where blocking is a problem.
         /// </summary>
         public bool AskRecordingApproval(bool isOperator, SshConnection sshConnection)
@@ -899,7 +899,7 @@ namespace ReSI.SSH
             };
 
             var customDataSha = string.Empty;
-            if ((int)sshConnection.ApiVersion >= 10)
+            if (sshConnection.ApiVersion >= ApiVersion.Version73)
             {
                 var rconId = sshConnection.ParentConnection.CenterID;
 
@@ -915,7 +915,7 @@ namespace ReSI.SSH
                 // type or the checksum.
                 vm.CustomDataMime = new SshDownloader(sshConnection, $"disclaimer mime {combinedId}").DownloadBlocking().Trim();
                 // The checksum covers the disclaimer text, data and MIME type together. Before API
-                // version 10 it stays empty, so a remembered approval there is stored with an
+                // version 7.3 it stays empty, so a remembered approval there is stored with an
                 // empty checksum.
                 customDataSha = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(vm.CustomInstruction + vm.CustomData + vm.CustomDataMime))).Replace("-", string.Empty).ToLower();
             }

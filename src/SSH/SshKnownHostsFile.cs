@@ -56,7 +56,7 @@ namespace ReSI.SSH
             {
                 // File.Create returns an open stream, and it is disposed at once so the empty file
                 // is not held locked.
-                using ((File.Create(_knownHostsFilePath)))
+                using (File.Create(_knownHostsFilePath))
                 {
                     Logging.Info("Created: " + _knownHostsFilePath);
                 }
@@ -191,11 +191,11 @@ namespace ReSI.SSH
 
                     using (var fileStream = new FileStream(_knownHostsFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                     {
-                        using (var sr = new StreamWriter(fileStream))
+                        using (var writer = new StreamWriter(fileStream))
                         {
-                            sr.WriteLine("{0} {1} {2}", string.Join(",", entry.Hostnames),
+                            writer.WriteLine("{0} {1} {2}", string.Join(",", entry.Hostnames),
                                 entry.KeyType, entry.Key);
-                            sr.Flush();
+                            writer.Flush();
 
                         }
                     }

@@ -17,10 +17,10 @@ namespace ReSI.SSH
     {
         /// <summary>
         /// Applies the relay server's site XML to the live forwardings of this connection. With
-        /// isinital set, errors are rethrown to the caller. Otherwise they are logged, every
+        /// isInitial set, errors are rethrown to the caller. Otherwise they are logged, every
         /// forwarding's RemoteStatus is cleared, and the connection is stopped.
         /// </summary>
-        public static void Parse(SshConnection sshConnection, bool isinital)
+        public static void Parse(SshConnection sshConnection, bool isInitial)
         {
             try
             {
@@ -69,10 +69,10 @@ namespace ReSI.SSH
                 // still found when only one of the two agrees with the local data.
                 var fbz = overallxml.Root.Descendants("FBZ").Where(d =>
                 {
-                    XElement fbzid = d.Element("NAME");
+                    XElement fbzname = d.Element("NAME");
                     XAttribute centerid = d.Attribute("ID");
                     return centerid != null && centerid.Value == sshConnection.ParentConnection.CenterID ||
-                           fbzid != null && fbzid.Value == sshConnection.ParentConnection.Name;
+                           fbzname != null && fbzname.Value == sshConnection.ParentConnection.Name;
                 }).FirstOrDefault();
 
                 if (fbz == null)
@@ -146,7 +146,7 @@ namespace ReSI.SSH
                         foreach (SshForwarding forw in fws)
                         {
 
-                            // From API V1 on, the ACCESS value decides recording: "vnc" gives
+                            // From API version 1.1 on, the ACCESS value decides recording: "vnc" gives
                             // true, and anything else gives null, meaning not applicable. Older
                             // APIs send RECORDING directly.
                             if (sshConnection.ApiVersion >= ApiVersion.Version11)
@@ -252,7 +252,7 @@ namespace ReSI.SSH
             }
             catch (Exception ex)
             {
-                if (isinital)
+                if (isInitial)
                 {
                     throw;
                 }

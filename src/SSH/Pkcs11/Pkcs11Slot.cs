@@ -73,7 +73,7 @@ namespace ReSI.SSH.Pkcs11
             return new Pkcs11Session(_p11, sessionId);
         }
 
-        public void ClosesSession(Pkcs11Session session)
+        public void CloseSession(Pkcs11Session session)
         {
             session.Close();
         }
