@@ -402,7 +402,7 @@ namespace ReSI
                         ((MainWindow) MainWindow).Import(viewModel, filename);
                     }));
             }
-            else if (filename.StartsWith("resi-oidc://oidc-callback/")) {
+            else if (filename.StartsWith(SshOpenIdAuth.CallbackUri)) {
                 Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(
                     () => {
                         var viewModel = (MainWindowViewModel) Current.MainWindow.DataContext;
