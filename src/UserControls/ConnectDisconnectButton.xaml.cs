@@ -14,7 +14,7 @@ namespace ReSI.UserControls
         /// Hides Button.Click. Subscribers get the base click re-raised through HandleClick, which
         /// is wired in XAML.
         /// </summary>
-        public event RoutedEventHandler Click;
+        public new event RoutedEventHandler Click;
 
         private void HandleClick(object sender, RoutedEventArgs e)
         {

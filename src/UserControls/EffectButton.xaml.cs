@@ -14,7 +14,7 @@ public partial class EffectButton : Button
     /// Subscribers through an EffectButton reference attach here, not to the inherited
     /// Button.Click.
     /// </summary>
-    public event RoutedEventHandler? Click;
+    public new event RoutedEventHandler Click;
 
     private void EffectButton_OnClick(object sender, RoutedEventArgs e)
     {

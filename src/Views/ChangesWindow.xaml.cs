@@ -70,7 +70,7 @@ namespace ReSI.Views
         {
             // A copy is enumerated against so handled entries can be removed without changing the
             // dictionary being iterated; whatever stays in it gets logged as unknown.
-            var toBeRemoved = new Dictionary<object, SshChangeAction>(_changes);
+            var unhandled = new Dictionary<object, SshChangeAction>(_changes);
             foreach (var change in _changes)
             {
                 if (change.Key is RendezvousConnection)
@@ -80,7 +80,7 @@ namespace ReSI.Views
                     {
                         case SshChangeAction.Add:
                             _viewmodel.RendezvousConnections.Add(rcon);
-                            toBeRemoved.Remove(change.Key);
+                            unhandled.Remove(change.Key);
                             break;
                         case SshChangeAction.Remove:
                             // Live SSH sessions are stopped before the rendezvous connection is
@@ -101,7 +101,7 @@ namespace ReSI.Views
                             }
                             _viewmodel.RendezvousConnections.Remove(rcon);
                             rcon.Dispose();
-                            toBeRemoved.Remove(change.Key);
+                            unhandled.Remove(change.Key);
                             break;
                     }
                     continue;
@@ -112,34 +112,34 @@ namespace ReSI.Views
                 // action.
                 if (change.Key is object[])
                 {
-                    var stuff = (object[])change.Key;
-                    var count = stuff.Count();
-                    if (stuff[0] is RendezvousConnection)
+                    var path = (object[])change.Key;
+                    var count = path.Count();
+                    if (path[0] is RendezvousConnection)
                     {
-                        var rcon = (RendezvousConnection)stuff[0];
+                        var rcon = (RendezvousConnection)path[0];
                         // Only Remove is handled for maintainer pairs; any other action stays in
-                        // toBeRemoved and is logged.
-                        if (stuff[1] is Maintainer)
+                        // unhandled and is logged.
+                        if (path[1] is Maintainer)
                         {
-                            var maintainer = (Maintainer)stuff[1];
+                            var maintainer = (Maintainer)path[1];
                             if (change.Value == SshChangeAction.Remove)
                             {
                                 _viewmodel.Maintainers.Remove(maintainer);
                                 _viewmodel.RendezvousConnections.Remove(rcon);
                                 rcon.Dispose();
-                                toBeRemoved.Remove(change.Key);
+                                unhandled.Remove(change.Key);
                             }
                         }
-                        if (stuff[1] is SshConnection)
+                        if (path[1] is SshConnection)
                         {
-                            var sshconn = (SshConnection)stuff[1];
+                            var sshconn = (SshConnection)path[1];
                             if (count == 2)
                             {
                                 switch (change.Value)
                                 {
                                     case SshChangeAction.Add:
                                         rcon.SshConnections.Add(sshconn);
-                                        toBeRemoved.Remove(change.Key);
+                                        unhandled.Remove(change.Key);
                                         break;
                                     case SshChangeAction.Remove:
                                         if (sshconn.IsConnected)
@@ -147,7 +147,7 @@ namespace ReSI.Views
                                             sshconn.Stop();
                                         }
                                         rcon.SshConnections.Remove(sshconn);
-                                        toBeRemoved.Remove(change.Key);
+                                        unhandled.Remove(change.Key);
                                         break;
                                 }
 
@@ -156,14 +156,14 @@ namespace ReSI.Views
 
                             // A forwarding change is applied to the SSH connection in the key,
                             // which is taken to be the one that owns it.
-                            if (count == 3 && stuff[2] is SshForwarding)
+                            if (count == 3 && path[2] is SshForwarding)
                             {
-                                var forwarding = (SshForwarding)stuff[2];
+                                var forwarding = (SshForwarding)path[2];
                                 switch (change.Value)
                                 {
                                     case SshChangeAction.Add:
                                         sshconn.Forwardings.Add(forwarding);
-                                        toBeRemoved.Remove(change.Key);
+                                        unhandled.Remove(change.Key);
                                         break;
                                     case SshChangeAction.Remove:
                                         if (forwarding.IsConnected)
@@ -171,7 +171,7 @@ namespace ReSI.Views
                                             sshconn.StopForwarding(forwarding, true);
                                         }
                                         sshconn.Forwardings.Remove(forwarding);
-                                        toBeRemoved.Remove(change.Key);
+                                        unhandled.Remove(change.Key);
                                         break;
                                 }
                             }
@@ -182,15 +182,15 @@ namespace ReSI.Views
 
             // Only array keys are logged; an unhandled rendezvous connection key drops out without
             // a trace.
-            foreach (var change in toBeRemoved)
+            foreach (var change in unhandled)
             {
                 if (change.Key is object[])
                 {
-                    var stuff = (object[])change.Key;
-                    var count = stuff.Count();
+                    var path = (object[])change.Key;
+                    var count = path.Count();
                     for (var i = 0; i < count; i++)
                     {
-                        Logging.Debug("Unknown CHANGE: {0} {1} {2} ({3})", i, stuff[i], change.Value, count);
+                        Logging.Debug("Unknown CHANGE: {0} {1} {2} ({3})", i, path[i], change.Value, count);
                     }
                 }
             }

@@ -692,7 +692,7 @@ namespace ReSI.Views
             return viewmodel;
         }
 
-        private AskCredentialsViewModel AskForPassword(bool isinital)
+        private AskCredentialsViewModel AskForPassword(bool isInitial)
         {
             // A new config gets a confirmed, non-empty password. An existing one accepts empty
             // input. The save option is hidden in USB mode. The method returns null on cancel or
@@ -702,9 +702,9 @@ namespace ReSI.Views
                 Text =  ReSI_Resources.Properties.Resources.PasswordMainConfig,
                 AskForSave = !AppEnvironment.IsUsb(),
                 HintText = ReSI_Resources.Properties.Resources.PasswordMainConfigHint,
-                RequireConfirmation = isinital,
+                RequireConfirmation = isInitial,
                 EnableCancel = true,
-                AllowEmpty = !isinital
+                AllowEmpty = !isInitial
             };
             var view = new AskCredentialView
                        {
@@ -1372,7 +1372,7 @@ namespace ReSI.Views
                 // connections or cleaning up no longer open GUI dialogs.
                 Logging.EntryAdded -= Logging_EntryAdded;
 
-                foreach (var sc in viewModel.RendezvousConnections.SelectMany(rendezvousConnection => rendezvousConnection.SshConnections, (@rendezvousConnection, sshconnection) => new {rendezvousConnection, sshconnection}).Where(@t => @t.sshconnection.IsConnected).Select(@t => @t.sshconnection))
+                foreach (var sc in viewModel.RendezvousConnections.SelectMany(rendezvousConnection => rendezvousConnection.SshConnections).Where(sshconnection => sshconnection.IsConnected))
                 {
                     // Stopping SSH-Connections due to handle possible NetFwInterop accesses
                     // for current conneciton
