@@ -17,7 +17,7 @@ namespace ReSI.ViewModels
     internal class HistoryViewModel : NotifyModel
     {
 
-        #region
+        #region privates
         private string _filter;
         private DateTime? _selectedEndDateTime;
         private DateTime? _selectedStartDateTime;
@@ -185,6 +185,6 @@ namespace ReSI.ViewModels
             }
             return false;
         }
-    }
         #endregion // helper
+    }
 }

@@ -74,8 +74,7 @@ namespace ReSI.ViewModels
                 if (e.PropertyName != "IsConnected") return;
                 var con = sender as SshConnection;
                 if (null == con) return;
-                // Reads IsConnected by reflection, using the property name carried by the event.
-                if ((bool) typeof(SshConnection).GetProperty(e.PropertyName).GetValue(con))
+                if (con.IsConnected)
                     Task.Factory.StartNew(() =>
                     {
                         Logging.Debug("Waiting for Shell");

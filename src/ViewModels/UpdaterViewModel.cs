@@ -123,11 +123,11 @@ namespace ReSI.ViewModels
                 {
                     using var wc = new WebClient();
                     temp = Path.GetTempFileName();
-                    var exp = new Uri($"{GenuaSupportServer()}/genubox/resi/{RemoteVersion}/ReSI.exe");
-                    Text = string.Format(Resources.Downloading, exp);
-                    wc.DownloadFile(exp, temp);
-                    exp = new Uri($"{GenuaSupportServer()}/genubox/resi/{RemoteVersion}/CHECKSUM");
-                    var remoteHash = wc.DownloadString(exp).Trim();
+                    var uri = new Uri($"{GenuaSupportServer()}/genubox/resi/{RemoteVersion}/ReSI.exe");
+                    Text = string.Format(Resources.Downloading, uri);
+                    wc.DownloadFile(uri, temp);
+                    uri = new Uri($"{GenuaSupportServer()}/genubox/resi/{RemoteVersion}/CHECKSUM");
+                    var remoteHash = wc.DownloadString(uri).Trim();
                     var localHash = string.Empty;
                     using (var algo = SHA256.Create())
                     {
