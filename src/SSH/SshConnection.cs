@@ -417,7 +417,7 @@ namespace ReSI.SSH
         /// <summary>
         /// The Windows security center reports every provider healthy.
         /// </summary>
-        public bool WscHealtOk() => WscApiHelper.IsHealthy();
+        public bool WscHealthOk() => WscApiHelper.IsHealthy();
 
         public void RaiseChanged(Dictionary<object, SshChangeAction> changes)
         {

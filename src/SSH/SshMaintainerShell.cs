@@ -89,7 +89,7 @@ namespace ReSI.SSH
 
                 // A failed health check is raised as an SshException so it goes through the same
                 // catch path as connection errors.
-                if (sshConnection.HealthCheck && !sshConnection.WscHealtOk())
+                if (sshConnection.HealthCheck && !sshConnection.WscHealthOk())
                 {
                     throw new Renci.SshNet.Common.SshException(string.Format(ReSI_Resources.Properties.Resources.HealthError, WscApiHelper.ErrorString()));
                 }
